@@ -1,0 +1,6 @@
+namespace App.Search;
+
+/// <summary>
+/// Size and Modified are stored as given; nothing here checks them against IsDirectory.
+/// </summary>
+public sealed record FileEntry(string Name, string Location, long Size, DateTime Modified, bool IsDirectory);

@@ -1,0 +1,58 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Threading.Tasks;
+using App.Text;
+using Updater;
+
+namespace App.Search;
+/// <summary>
+/// Label holds the device identifier; ExecuteAsync passes it to the tool, so it must stay the raw
+/// id.
+/// </summary>
+public sealed record DeviceEntry(string Label, string Value, string Key, string Detail, string Source) {
+    public string ShortLabel {
+        get {
+            // Labels of 15 characters or fewer are returned unchanged; longer ones keep their
+            // first 15 characters plus a suffix.
+            return this.Label.Length <= 15 ? this.Label : this.Label[..15] + StringTable.StringEntry530();
+        }
+    }
+}
+
+public interface IDeviceClient {
+    System.Threading.Tasks.Task<List<DeviceEntry>> GetDevicesAsync(System.Threading.CancellationToken cancellationToken = default);
+    System.Threading.Tasks.Task<CommandResult> ExecuteAsync(DeviceEntry device, string argument, System.Action<string> onLine = null, System.Threading.CancellationToken cancellationToken = default);
+
+    /// <summary>
+    /// Implementations that don't define IsSupported report true.
+    /// </summary>
+    bool IsSupported => true;
+}
+public static class VersionComparer {
+    public static global::System.Version? ParseVersion(string text) {
+        // Null or text that fails the pattern yields null instead of throwing.
+        if (text is null || !Regex.IsMatch(text, StringTable.StringEntry537())) { return (global::System.Version?)null; }
+        var parts = text.Split('.').ToList();
+        // Pads to at least three dot-separated parts, so "17.2" gains a third part before
+        // Version.TryParse.
+        while (parts.Count < 3) { parts.Add(StringTable.VersionPadding()); }
+        if (!global::System.Version.TryParse(string.Join('.', parts), out var version)) { return (global::System.Version?)null; }
+        return version;
+    }
+
+    /// <summary>
+    /// Returns false when either side fails to parse, so an unreadable version never counts as
+    /// lower.
+    /// </summary>
+    public static bool IsVersionLower(string current, string other) {
+        var currentVersion = ParseVersion(current);
+        if (currentVersion is not (null)) {
+            var otherVersion = ParseVersion(other);
+            if (otherVersion is not (null)) { return currentVersion < otherVersion; }
+        }
+        return false;
+    }
+}
