@@ -150,6 +150,9 @@ public sealed partial class MainViewModel : ObservableObject
     private string _phoneIconsKey = "";
 
     [ObservableProperty] private string _installHint = "";
+    [NotifyPropertyChangedFor(nameof(PhoneText))]
+    [NotifyPropertyChangedFor(nameof(CanInstallRun))]
+    [NotifyPropertyChangedFor(nameof(CanDeleteSelectedIpa))]
     [ObservableProperty][NotifyPropertyChangedFor(nameof(DriverMissing))][NotifyPropertyChangedFor(nameof(DriverStatusText))][NotifyPropertyChangedFor(nameof(CanInstallDriver))] private bool _driverInstalled = true;
     [ObservableProperty] private bool _driverProgressIndeterminate = true;
 

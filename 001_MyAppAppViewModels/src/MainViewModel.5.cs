@@ -4,7 +4,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using MyApp.Core.Catalog;
 using AppSupport;
-using a;
 
 namespace MyApp.App.ViewModels;
 

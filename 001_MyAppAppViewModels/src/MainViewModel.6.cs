@@ -1,30 +1,11 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using MyApp.App.Views;
-using MyApp.App.Windows;
-using MyApp.Services.AppInfo;
-using MyApp.Services.Backup;
-using MyApp.Services.Device;
-using MyApp.Services.Driver;
-using MyApp.Services.Files;
-using MyApp.Services.ImService;
-using MyApp.Services.Install;
-using MyApp.Services.Platform;
-using MyApp.Services.Recent;
 
 namespace MyApp.App.ViewModels;
 
 /// <summary>主窗口视图模型。</summary>
 public sealed partial class MainViewModel : ObservableObject
 {
-    private readonly IPlatformService _platform;
-    private readonly IPathService _paths;
-    private readonly ISettingsStore _settings;
-
-    private bool _initializing;
-
-    [ObservableProperty] private bool _deleteRecentOnExit;
-
     /// <summary>
     /// Each preference toggle writes the whole settings file right away, so a change survives even
     /// if the app closes unexpectedly.
@@ -35,15 +16,11 @@ public sealed partial class MainViewModel : ObservableObject
         _settings.Save(_paths.SettingsPath);
     }
 
-    [ObservableProperty] private bool _autoLogout;
-
     partial void OnAutoLogoutChanged(bool value)
     {
         _settings.AutoLogout = value;
         _settings.Save(_paths.SettingsPath);
     }
-
-    [ObservableProperty] private string _searchText = "";
 
     partial void OnSearchTextChanged(string value)
     {
@@ -52,8 +29,6 @@ public sealed partial class MainViewModel : ObservableObject
         OnPropertyChanged(nameof(ShowSearchHint));
         ApplyFilter();
     }
-
-    [ObservableProperty] private int _sourceIndex;
 
     partial void OnSourceIndexChanged(int value)
     {
@@ -66,11 +41,8 @@ public sealed partial class MainViewModel : ObservableObject
         // startup doesn't start a load before setup finishes.
         if (!_initializing) _ = LoadSourceAsync();
     }
-    [ObservableProperty] private bool _dateNewestFirst = true;
 
     partial void OnDateNewestFirstChanged(bool value) => OnPropertyChanged(nameof(DateHeader));
-
-    [ObservableProperty] private bool _isBusy;
 
     partial void OnIsBusyChanged(bool value)
     {
@@ -98,16 +70,7 @@ public sealed partial class MainViewModel : ObservableObject
         RestoreRunCommand.NotifyCanExecuteChanged();
     }
 
-    [ObservableProperty] private string _referralStats = "";
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(ReferralNotLoaded))]
-    private bool _referralLoaded;
-
-    [ObservableProperty] private string _backgroundHint = "";
-
     // ---- 安装/卸载弹层 ----
-    [ObservableProperty] private bool _isInstallOpen;
 
     partial void OnIsInstallOpenChanged(bool value)
     {
@@ -133,16 +96,6 @@ public sealed partial class MainViewModel : ObservableObject
         }
     }
 
-    [ObservableProperty] private string _installHint = HintText.DefaultInstall;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(PhoneText))]
-    [NotifyPropertyChangedFor(nameof(CanInstallRun))]
-    [NotifyPropertyChangedFor(nameof(CanDeleteSelectedIpa))]
-    private bool _driverInstalled;
-
-    [ObservableProperty] private bool _isInstallLoading;
-
     partial void OnIsInstallLoadingChanged(bool value)
     {
         // Install and delete are also blocked while the install list loads, so their CanExecute is
@@ -150,21 +103,8 @@ public sealed partial class MainViewModel : ObservableObject
         InstallRunCommand.NotifyCanExecuteChanged();
         DeleteSelectedIpaCommand.NotifyCanExecuteChanged();
     }
-    [ObservableProperty] private bool _isIpaListOpen;
-    [ObservableProperty] private bool _macToolsMissing;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(CanDeleteSelectedIpa))]
-    private bool _isDriverInstalling;
-
-    [ObservableProperty] private double _driverProgress;
-    [ObservableProperty] private bool _driverProgressIndeterminate = true;
 
     // ---- 媒体提取弹层 ----
-    [ObservableProperty] private bool _isMediaOpen;
-    [ObservableProperty] private bool _isMediaBigOpen;
-    [ObservableProperty] private string _mediaHint = HintText.DefaultMedia;
-    [ObservableProperty] private string _mediaFolder = "";
 
     partial void OnMediaFolderChanged(string value)
     {
@@ -175,7 +115,6 @@ public sealed partial class MainViewModel : ObservableObject
         _settings.MediaFolderPath = value;
         _settings.Save(_paths.SettingsPath);
     }
-    [ObservableProperty] private int _mediaFilter;
 
     partial void OnMediaFilterChanged(int value)
     {
@@ -184,48 +123,22 @@ public sealed partial class MainViewModel : ObservableObject
         OnPropertyChanged(nameof(IsMediaFilterVideo));
         ApplyMediaFilter();
     }
-    [ObservableProperty] private bool _isMediaWorking;
 
     /// <summary>
     /// Refreshes the export command so it can't be started again while an export runs.
     /// </summary>
     partial void OnIsMediaWorkingChanged(bool value) => MediaExportCommand.NotifyCanExecuteChanged();
-    [ObservableProperty] private bool _mediaCanOpenFolder;
 
     // ---- 恢复文件弹层 ----
-    [ObservableProperty] private bool _isRestoreOpen;
-    [ObservableProperty] private bool _isRestoreLoading;
-    [ObservableProperty] private string _restoreHint = HintText.DefaultRestore;
-    [ObservableProperty] private string _restoreMissing = HintText.DefaultRestoreMissing;
 
     /// <summary>
     /// Refreshes the restore command so it can't run while restore data is still loading.
     /// </summary>
     partial void OnIsRestoreLoadingChanged(bool value) => RestoreRunCommand.NotifyCanExecuteChanged();
 
-    // ---- 第三方 APP 弹层 ----
-    [ObservableProperty] private bool _isPhoneAppsOpen;
-    [ObservableProperty] private string _phoneAppsHint = HintText.PhoneAppsNotCollected;
-
-    // ---- 提示文字 ----
-    [ObservableProperty] private string _noticeText = "";
-
-    [ObservableProperty] private bool _isNoticeVisible;
-    [ObservableProperty] private bool _sendFailureStats;
-
     partial void OnSendFailureStatsChanged(bool value)
     {
         _settings.SendFailureStats = value;
         _settings.Save(_paths.SettingsPath);
     }
-    [ObservableProperty] private string _simpleHint = HintText.RefreshHint;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(PhoneDisconnected))]
-    private bool _phoneConnected;
-
-    // ---- 旧版本弹层 ----
-    [ObservableProperty] private bool _isVersionsOpen;
-    [ObservableProperty] private string _versionsTitle = "旧版本";
-    [ObservableProperty] private string _versionsHint = HintText.PickApp;
 }

@@ -1,13 +1,9 @@
 using System.IO;
-using a;
 using AppSupport;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using MyApp.Core.Catalog;
-using MyApp.Core.Downloading;
 using MyApp.Core.IpaTool;
-using MyApp.Core.Platform;
-using MyApp.Core.Security;
 using System.Threading;
 
 namespace MyApp.App.ViewModels;
@@ -130,6 +126,7 @@ public sealed partial class MainViewModel : ObservableObject
     private IUiTimer _logTimer;
 
     [ObservableProperty, NotifyPropertyChangedFor(nameof(HasReferral))]
+    [NotifyPropertyChangedFor(nameof(ReferralNotLoaded))]
     private bool _referralLoaded;
     private HistoryCache _historyCache = new();
     /// <summary>
@@ -179,6 +176,7 @@ public sealed partial class MainViewModel : ObservableObject
 
     // Установка драйвера на Windows (Apple Mobile Device Support).
     [ObservableProperty, NotifyPropertyChangedFor(nameof(CanInstallDriver))]
+    [NotifyPropertyChangedFor(nameof(CanDeleteSelectedIpa))]
     private bool _isDriverInstalling;
     private CancellationTokenSource? _driverCts;
 

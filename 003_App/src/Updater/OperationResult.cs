@@ -1,4 +1,4 @@
 namespace Updater;
 
-/// <summary>Outcome of an activation check: whether it is active and the accompanying code.</summary>
-public sealed record OperationResult(bool IsActive, string Code);
+/// <summary>Outcome of a tool update: whether it succeeded and the message to show.</summary>
+public sealed record OperationResult(bool Ok, string Detail);

@@ -111,20 +111,20 @@ namespace Updater
 
         public static bool IsCacheName(string a) => a.StartsWith(StringTable.AllowedUrlPrefix(), StringComparison.Ordinal);
 
-        public bool NeedsUpdate(PackageInfo package) => package.VersionCode() > this.GetCurrentVersion() && IsCacheName(package.DownloadUrl()) && package.IsHostAllowed(_allowedHost);
+        public bool NeedsUpdate(PackageInfo package) => package.VersionCode > this.GetCurrentVersion() && IsCacheName(package.DownloadUrl) && package.IsHostAllowed(_allowedHost);
 
         public async Task<OperationResult> DownloadAsync(PackageInfo package, IProgress<(long Downloaded, long Total)>? progress = null, CancellationToken cancellationToken = default)
         {
             if (!package.IsHostAllowed(_allowedHost)) return new OperationResult(false, StringTable.StringEntry670());
-            if (!IsCacheName(package.DownloadUrl())) return new OperationResult(false, StringTable.StringEntry671());
+            if (!IsCacheName(package.DownloadUrl)) return new OperationResult(false, StringTable.StringEntry671());
             // Packages outside 1,000,000 to 300,000,000 bytes are refused before anything is
             // written to disk.
-            if (package.SizeBytes() < 1_000_000L || package.SizeBytes() > 300_000_000L)
+            if (package.SizeBytes < 1_000_000L || package.SizeBytes > 300_000_000L)
                 return new OperationResult(false, StringTable.StringEntry672());
 
             // Each version downloads into a folder named after its version code. This name is also
             // what PruneOldVersions parses.
-            var tempDirectory = Path.Combine(this.GetUpdatesRoot(), package.VersionCode().ToString());
+            var tempDirectory = Path.Combine(this.GetUpdatesRoot(), package.VersionCode.ToString());
             var assetFileName = Path.GetFileName(_bundledAssetPath);
             var tempAssetPath = Path.Combine(tempDirectory, assetFileName);
             var tempArchivePath = Path.Combine(tempDirectory, StringTable.StringEntry673());
@@ -132,7 +132,7 @@ namespace Updater
             try
             {
                 Directory.CreateDirectory(tempDirectory);
-                var httpResponseMessage = await _httpClient.GetAsync(package.DownloadUrl(), HttpCompletionOption.ResponseHeadersRead, cancellationToken).ConfigureAwait(false);
+                var httpResponseMessage = await _httpClient.GetAsync(package.DownloadUrl, HttpCompletionOption.ResponseHeadersRead, cancellationToken).ConfigureAwait(false);
                 using var resp = httpResponseMessage;
                 if (!resp.IsSuccessStatusCode)
                     return Fail(tempDirectory, $"{ StringTable.StringEntry674() }{ (int)resp.StatusCode }{ StringTable.MessageEnd() }");
@@ -147,24 +147,24 @@ namespace Updater
                     while ((read = await stream.ReadAsync(buffer.AsMemory(), cancellationToken).ConfigureAwait(false)) > 0)
                     {
                         downloaded += read;
-                        if (downloaded > package.SizeBytes())
+                        if (downloaded > package.SizeBytes)
                         {
                             limitExceeded = true;
                             break;
                         }
                         hash.AppendData(buffer, 0, read);
                         await file.WriteAsync(buffer.AsMemory(0, read), cancellationToken).ConfigureAwait(false);
-                        progress?.Report((downloaded, package.SizeBytes()));
+                        progress?.Report((downloaded, package.SizeBytes));
                     }
                 }
 
                 if (limitExceeded)
                     return Fail(tempDirectory, StringTable.StringEntry675());
                 // A short download also fails; the size must match exactly.
-                if (downloaded != package.SizeBytes())
+                if (downloaded != package.SizeBytes)
                     return Fail(tempDirectory, StringTable.StringEntry676());
                 var actualHash = Convert.ToHexString(hash.GetHashAndReset());
-                if (!string.Equals(actualHash, package.Sha256(), StringComparison.OrdinalIgnoreCase))
+                if (!string.Equals(actualHash, package.Sha256, StringComparison.OrdinalIgnoreCase))
                     return Fail(tempDirectory, StringTable.StringEntry677());
 
                 // The archive is moved to the asset name only after size and hash pass, so the
@@ -186,10 +186,10 @@ namespace Updater
 
                 var indexDocument = JsonSerializer.Serialize(new Dictionary<string, object>
                 {
-                    [StringTable.VersionKey()]  = package.VersionCode(),
-                    [StringTable.VersionNameKey()] = package.VersionName(),
-                    [StringTable.AssetPathKey()] = Path.Combine(package.VersionCode().ToString(), assetFileName),
-                    [StringTable.Sha256Key()] = package.Sha256().ToLowerInvariant()
+                    [StringTable.VersionKey()]  = package.VersionCode,
+                    [StringTable.VersionNameKey()] = package.Version,
+                    [StringTable.AssetPathKey()] = Path.Combine(package.VersionCode.ToString(), assetFileName),
+                    [StringTable.Sha256Key()] = package.Sha256.ToLowerInvariant()
                 });
                 // The index is written to a temporary file and then moved over the old one, so
                 // readers see the old or the new index, never a half-written one.
@@ -202,8 +202,8 @@ namespace Updater
                 lock (_lockObj) { _entryLoaded = false; _cachedEntry = default; }
                 // Pruning runs after the new index is in place, so a failed download never removes
                 // older copies.
-                this.PruneOldVersions(package.VersionCode());
-                return new OperationResult(true, $"{ StringTable.StringEntry680() }{ package.VersionName() }{ StringTable.MessageEnd() }");
+                this.PruneOldVersions(package.VersionCode);
+                return new OperationResult(true, $"{ StringTable.StringEntry680() }{ package.Version }{ StringTable.MessageEnd() }");
             }
             catch (OperationCanceledException) { DeleteDirectory(tempDirectory); return new OperationResult(false, StringTable.StringEntry681()); }
             catch (Exception exception) { DeleteDirectory(tempDirectory); return new OperationResult(false, $"{ StringTable.StringEntry682() }{ exception.Message }"); }

@@ -8,23 +8,26 @@ using App.Text;
 namespace Updater;
 
 /// <summary>
-/// Signed licence package description. The signature covers <see cref="CanonicalPayload"/>.
+/// Signed description of a tool update. The signature covers <see cref="CanonicalPayload"/>.
 /// </summary>
 public sealed record PackageInfo(
-    string LicenseId,
-    string Holder,
-    int Seats,
-    string Product,
-    string Edition,
+    string Id,
     string Platform,
-    long ExpiresAt,
+    int VersionCode,
+    string Version,
+    string DownloadUrl,
+    string Sha256,
+    long SizeBytes,
     string Signature,
-    bool IsTrial,
+    bool Broken,
     string Notes)
 {
-    /// <summary>Signed text: the covered fields joined by '|', with the platform lower-cased.</summary>
+    /// <summary>Signed text: the covered fields joined by '|', with the hash lower-cased.</summary>
     public string CanonicalPayload =>
-        string.Join('|', LicenseId, Holder, Seats, Product, Platform.ToLowerInvariant(), ExpiresAt, Edition);
+        string.Join('|', Id, Platform, VersionCode, Version, Sha256.ToLowerInvariant(), SizeBytes, DownloadUrl);
+
+    /// <summary>True when the download URL is absolute HTTPS on the given host (case ignored).</summary>
+    public bool IsHostAllowed(string host) => Uri.TryCreate(DownloadUrl, UriKind.Absolute, out var u) && u.Scheme == Uri.UriSchemeHttps && string.Equals(u.Host, host, StringComparison.OrdinalIgnoreCase);
 
     /// <summary>Platform name of the running operating system and architecture.</summary>
     public static string CurrentPlatform

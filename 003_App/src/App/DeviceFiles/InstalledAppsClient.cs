@@ -54,7 +54,7 @@ public sealed class InstalledAppsClient : IReleaseCatalog
 
     readonly string? _dir;
 
-    public InstalledAppsClient(string? dir = null) { _dir = dir; NativeResolver.ExtendPathOnce(dir); }
+    public InstalledAppsClient(string? dir = null) { _dir = dir; NativeLibraries.SetLibraryDirectory(dir); }
 
     public Task<List<AppEntry>> ListReleases(string udid, bool includeIcons = false, CancellationToken ct = default)
         => Task.Run(() => FetchApps(udid, includeIcons), ct);
@@ -102,16 +102,18 @@ public sealed class InstalledAppsClient : IReleaseCatalog
 
             var container = ParseMetadata(udid);
             // Metadata is matched case-insensitively by bundle id; apps the helper tool did not
-            // report keep their parsed fields unchanged.
+            // report keep their parsed fields.
             for (int i = 0; i < apps.Count; i++)
                 if (container.TryGetValue(apps[i].BundleId, out var meta))
-                    apps[i] = apps[i] with { SideDevJson = meta.DisplayName, WantsJit = meta.Version, Entitlements = meta.Category };
+                    apps[i] = apps[i] with { Name = meta.DisplayName, AppleId = meta.Version, AppStoreId = meta.Category };
+                // An app in the icon state that the installer no longer lists is offloaded.
+                else if (container.Count > 0) apps[i] = apps[i] with { IsOffloaded = true };
 
             // Icons are fetched per app over the same springboard client, so this loop must run
             // before the finally block frees sbs.
             for (int i = 0; i < apps.Count; i++)
-                if (includeIcons || apps[i].NeedsStoreMetadata)
-                    apps[i] = apps[i] with { IconPng = FetchIcon(sbs, apps[i].BundleId) };
+                if (includeIcons || apps[i].IsOffloaded)
+                    apps[i] = apps[i] with { Icon = FetchIcon(sbs, apps[i].BundleId) };
             return apps;
         }
         catch (DllNotFoundException) { throw new InvalidOperationException(StringTable.StringResource853()); }

@@ -100,7 +100,7 @@ public sealed class ITunesInstaller
         // Only the first trimmed output line starting with the marker string is examined; if the
         // script prints no such line, the result is false rather than an error.
         CommandResult result = await _jobRunner.RunScript(StringTable.StringResource778(), [StringTable.StringResource779(), StringTable.StringResource780(), StringTable.StringResource781(), StringTable.StringResource782() + InstallerPath.Replace(StringTable.StringResource783(), StringTable.StringResource784()) + StringTable.StringResource785()], null, cancellationToken);
-        string? line = result.B().Split('\n', StringSplitOptions.None).Select(u => u.Trim()).FirstOrDefault(u => u.StartsWith(StringTable.StringResource760(), StringComparison.Ordinal));
+        string? line = result.Output.Split('\n', StringSplitOptions.None).Select(u => u.Trim()).FirstOrDefault(u => u.StartsWith(StringTable.StringResource760(), StringComparison.Ordinal));
         return line is not null && line.Contains(StringTable.StringResource786(), StringComparison.OrdinalIgnoreCase);
     }
 

@@ -16,16 +16,16 @@ public sealed class BatchDownloader
     /// <summary>
     /// Wraps each app as an entry with no tag or label, so the entry overload handles all batches.
     /// </summary>
-    public Task<LicenseInfo> DownloadAsync(IReadOnlyList<CatalogApp> apps, Action<string>? log = null, Action<int, int, string>? progress = null, CancellationToken ct = default) =>
+    public Task<DownloadResult> DownloadAsync(IReadOnlyList<CatalogApp> apps, Action<string>? log = null, Action<int, int, string>? progress = null, CancellationToken ct = default) =>
         DownloadAsync(apps.Select(a => new CatalogEntry(a, null, null)).ToList(), log, progress, ct);
     /// <summary>
     /// Stops the whole batch at the first quota or licence refusal or cancellation; a failed
     /// download only adds to the failed list and the loop goes on.
     /// </summary>
-    public async Task<LicenseInfo> DownloadAsync(IReadOnlyList<CatalogEntry> apps, Action<string>? log = null, Action<int, int, string>? progress = null, CancellationToken ct = default)
+    public async Task<DownloadResult> DownloadAsync(IReadOnlyList<CatalogEntry> apps, Action<string>? log = null, Action<int, int, string>? progress = null, CancellationToken ct = default)
     {
         var extracted = new List<string>();
-        var failed = new List<StringPair>();
+        var failed = new List<DownloadFailure>();
         string? abort = null; bool cancelled = false;
         Directory.CreateDirectory(_stagingRoot);
         Directory.CreateDirectory(_extractedRoot);
@@ -36,10 +36,10 @@ public sealed class BatchDownloader
             // Quota is checked for one app before each download, so a batch cannot run past the
             // allowance mid-way.
             var precheck = _license.CheckQuota(1);
-            if (!precheck.IsAllowed())
+            if (!precheck.Allowed)
             {
-                abort = precheck.GetMessage();
-                log?.Invoke(precheck.GetMessage());
+                abort = precheck.Reason;
+                log?.Invoke(precheck.Reason);
                 break;
             }
             // Online validation runs only when a licence is present; unlicensed runs rely on the
@@ -47,22 +47,22 @@ public sealed class BatchDownloader
             if (_license.IsLicensed())
             {
                 var status = await _license.ValidateLicenseAsync(ct);
-                if (!status.IsAllowed())
+                if (!status.Allowed)
                 {
-                    abort = status.GetMessage();
-                    log?.Invoke(status.GetMessage());
+                    abort = status.Reason;
+                    log?.Invoke(status.Reason);
                     break;
                 }
             }
             progress?.Invoke(i + 1, apps.Count, entry.DisplayName);
-            log?.Invoke(entry.GetTag() != null
-                ? $"{StringTable.StringResource734()}{i + 1}{StringTable.StringResource102()}{apps.Count}{StringTable.StringResource735()}{entry.App.Name}{StringTable.StringResource736()}{entry.GetLabel() ?? entry.GetTag()}"
+            log?.Invoke(entry.Tag != null
+                ? $"{StringTable.StringResource734()}{i + 1}{StringTable.StringResource102()}{apps.Count}{StringTable.StringResource735()}{entry.App.Name}{StringTable.StringResource736()}{entry.Label ?? entry.Tag}"
                 : $"{StringTable.StringResource734()}{i + 1}{StringTable.StringResource102()}{apps.Count}{StringTable.StringResource735()}{entry.App.Name}{StringTable.StringResource737()}{entry.App.Id}{StringTable.StringResource738()}");
             // Clears leftovers in staging first, so the files found after the upgrade can only
             // belong to this app.
             foreach (var f in Directory.GetFiles(_stagingRoot, StringTable.StringResource306())) TryDeleteStagingFile(f);
             var lines = new List<string>();
-            var result = await _packages.Upgrade(entry.App.Id, entry.GetTag(), line => { lines.Add(line); log?.Invoke(line); }, ct);
+            var result = await _packages.Upgrade(entry.App.Id, entry.Tag, line => { lines.Add(line); log?.Invoke(line); }, ct);
             // Cancellation inside the package tool ends the batch rather than counting as a
             // failure.
             if (result.IsCancelled()) { cancelled = true; break; }
@@ -71,9 +71,9 @@ public sealed class BatchDownloader
             // tool output summarised as the reason.
             if (!result.IsSuccess() || files.Length == 0)
             {
-                string reason = TextUtil.Summarize(string.Join('\n', lines));
+                string reason = IpaToolParser.Humanize(string.Join('\n', lines));
                 log?.Invoke(StringTable.StringResource739() + entry.DisplayName + StringTable.StringResource740() + reason);
-                failed.Add(new StringPair(entry.DisplayName, reason));
+                failed.Add(new DownloadFailure(entry.DisplayName, reason));
                 continue;
             }
             foreach (var file in files)
@@ -90,7 +90,7 @@ public sealed class BatchDownloader
             if (licensed)
                 await _license.IncrementCounterAsync(ct);
         }
-        return new LicenseInfo(extracted, failed, cancelled, abort);
+        return new DownloadResult(extracted, failed, cancelled, abort);
     }
     private string MoveToExtracted(string file, string appName, Action<string>? log)
     {

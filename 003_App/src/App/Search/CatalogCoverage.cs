@@ -10,12 +10,12 @@ namespace App.Search;
 /// </summary>
 public sealed class MatchResult : System.IEquatable<MatchResult>
 {
-    public PackageEntry GetBundle()
+    public AppEntry GetBundle()
     {
         return bundle;
     }
 
-    public void SetBundle(PackageEntry value)
+    public void SetBundle(AppEntry value)
     {
         bundle = value;
     }
@@ -83,7 +83,7 @@ public sealed class MatchResult : System.IEquatable<MatchResult>
     {
         // This uses the same fields as Equals. Multiplication overflow wraps around in the default
         // unchecked context.
-        return ((System.Collections.Generic.EqualityComparer<System.Type>.Default.GetHashCode(EqualityContract) * -1521134295 + System.Collections.Generic.EqualityComparer<PackageEntry>.Default.GetHashCode(bundle)) * -1521134295 + System.Collections.Generic.EqualityComparer<System.Collections.Generic.List<MyApp.Core.Catalog.CatalogApp>>.Default.GetHashCode(apps)) * -1521134295 + System.Collections.Generic.EqualityComparer<bool>.Default.GetHashCode(isUnique);
+        return ((System.Collections.Generic.EqualityComparer<System.Type>.Default.GetHashCode(EqualityContract) * -1521134295 + System.Collections.Generic.EqualityComparer<AppEntry>.Default.GetHashCode(bundle)) * -1521134295 + System.Collections.Generic.EqualityComparer<System.Collections.Generic.List<MyApp.Core.Catalog.CatalogApp>>.Default.GetHashCode(apps)) * -1521134295 + System.Collections.Generic.EqualityComparer<bool>.Default.GetHashCode(isUnique);
     }
 
     public override bool Equals(object obj)
@@ -95,7 +95,7 @@ public sealed class MatchResult : System.IEquatable<MatchResult>
     {
         // Apps is compared by list reference, not contents, so two results holding equal but
         // separate lists are unequal. GetHashCode follows the same rule.
-        return ReferenceEquals(this, other) || (other is not null && EqualityContract == other.EqualityContract && System.Collections.Generic.EqualityComparer<PackageEntry>.Default.Equals(bundle, other.bundle) && System.Collections.Generic.EqualityComparer<System.Collections.Generic.List<MyApp.Core.Catalog.CatalogApp>>.Default.Equals(apps, other.apps) && System.Collections.Generic.EqualityComparer<bool>.Default.Equals(isUnique, other.isUnique));
+        return ReferenceEquals(this, other) || (other is not null && EqualityContract == other.EqualityContract && System.Collections.Generic.EqualityComparer<AppEntry>.Default.Equals(bundle, other.bundle) && System.Collections.Generic.EqualityComparer<System.Collections.Generic.List<MyApp.Core.Catalog.CatalogApp>>.Default.Equals(apps, other.apps) && System.Collections.Generic.EqualityComparer<bool>.Default.Equals(isUnique, other.isUnique));
     }
 
     public MatchResult Clone()
@@ -112,20 +112,20 @@ public sealed class MatchResult : System.IEquatable<MatchResult>
         isUnique = original.isUnique;
     }
 
-    public void Deconstruct(out PackageEntry Bundle, out System.Collections.Generic.List<MyApp.Core.Catalog.CatalogApp> Apps, out bool IsUnique)
+    public void Deconstruct(out AppEntry Bundle, out System.Collections.Generic.List<MyApp.Core.Catalog.CatalogApp> Apps, out bool IsUnique)
     {
         Bundle = this.GetBundle();
         Apps = this.GetApps();
         IsUnique = this.GetIsUnique();
     }
 
-    private PackageEntry bundle;
+    private AppEntry bundle;
 
     private System.Collections.Generic.List<MyApp.Core.Catalog.CatalogApp> apps;
 
     private bool isUnique;
 
-    public MatchResult(PackageEntry bundle, System.Collections.Generic.List<MyApp.Core.Catalog.CatalogApp> apps, bool isUnique)
+    public MatchResult(AppEntry bundle, System.Collections.Generic.List<MyApp.Core.Catalog.CatalogApp> apps, bool isUnique)
     {
         this.bundle = bundle;
         this.apps = apps;
@@ -146,12 +146,12 @@ public sealed class MatchResult : System.IEquatable<MatchResult>
 /// </summary>
 public static class AppMatcher
 {
-    public static List<MatchResult> MatchBundles(IEnumerable<PackageEntry> bundles, IReadOnlyList<CatalogApp> catalog, IReadOnlyDictionary<string, string> trackIdByBundle = null)
+    public static List<MatchResult> MatchBundles(IEnumerable<AppEntry> bundles, IReadOnlyList<CatalogApp> catalog, IReadOnlyDictionary<string, string> trackIdByBundle = null)
     {
         List<MatchResult> results = new List<MatchResult>();
-        foreach (PackageEntry bundle in bundles)
+        foreach (AppEntry bundle in bundles)
         {
-            if (trackIdByBundle != null && trackIdByBundle.TryGetValue(bundle.GetName(), out string trackId))
+            if (trackIdByBundle != null && trackIdByBundle.TryGetValue(bundle.BundleId, out string trackId))
             {
                 // Take(1) keeps only the first catalog entry with this Id, even when several share
                 // it. When none has it, matching falls through to names below.
@@ -162,7 +162,7 @@ public static class AppMatcher
                     continue;
                 }
             }
-            HashSet<string> nameKeys = NameKeys(bundle.GetVersion());
+            HashSet<string> nameKeys = NameKeys(bundle.Name);
             // One shared key is enough to match. The list may be empty, and IsUnique is set only
             // when exactly one entry matches.
             List<CatalogApp> byName = catalog.Where(app => NameKeys(app.Name).Overlaps(nameKeys)).ToList();

@@ -9,15 +9,15 @@ using Updater;
 
 namespace App.Search;
 /// <summary>
-/// Label holds the device identifier; ExecuteAsync passes it to the tool, so it must stay the raw
+/// Udid holds the device identifier; ExecuteAsync passes it to the tool, so it must stay the raw
 /// id.
 /// </summary>
-public sealed record DeviceEntry(string Label, string Value, string Key, string Detail, string Source) {
+public sealed record DeviceEntry(string Udid, string Name, string ProductType, string Model, string OsVersion) {
     public string ShortLabel {
         get {
             // Labels of 15 characters or fewer are returned unchanged; longer ones keep their
             // first 15 characters plus a suffix.
-            return this.Label.Length <= 15 ? this.Label : this.Label[..15] + StringTable.StringEntry530();
+            return this.Udid.Length <= 15 ? this.Udid : this.Udid[..15] + StringTable.StringEntry530();
         }
     }
 }

@@ -1,7 +1,7 @@
 namespace App.Search;
 
 // A single entry returned by the reference service; free when it carries no positive score.
-public sealed record LexiconEntry(string Id, string Title, decimal Score, string Category, string Author, string Url)
+public sealed record LexiconEntry(string Id, string Name, decimal Score, string BundleId, string Author, string Url)
 {
     /// <summary>
     /// A score of zero or below counts as free, and a missing or non-numeric score parses to zero,

@@ -72,7 +72,7 @@ namespace App.Search
 			}
 		}
 
-		public async Task<LicenseResult?> ReadArchive(string licenseKey, CancellationToken token = default(CancellationToken))
+		public async Task<LicenseResult?> GetAsync(string licenseKey, CancellationToken token = default(CancellationToken))
 		{
 			// Any variable value other than the one matched entry selects the other environment,
 			// including when the variable is unset.
@@ -122,15 +122,13 @@ namespace App.Search
 			PackageInfo? product = null;
 			if (root.TryGetProperty(StringTable.Q(), out JsonElement productElement))
 			{
-				product = PackageInfo.A(productElement);
+				product = PackageInfo.FromJson(productElement);
 			}
-			// A package with an empty B() takes the licence key on a copy, so the parsed element's
-			// object is left unchanged.
-			if (product != null && product.B().Length == 0 && !string.IsNullOrEmpty(licenseKey))
+			// A package with an empty Platform takes the requested platform on a copy, so the parsed
+			// element's object is left unchanged.
+			if (product != null && product.Platform.Length == 0 && !string.IsNullOrEmpty(licenseKey))
 			{
-				PackageInfo copy = product.g();
-				copy.a(licenseKey);
-				product = copy;
+				product = product with { Platform = licenseKey };
 			}
 			return new LicenseResult(policy, product);
 		}

@@ -59,15 +59,15 @@ internal static class NativeLibraries {
         return global::System.IntPtr.Zero;
     }
 }
-public static class ProductNameResolver {
+public static partial class IpaToolParser {
     private static bool Matches(string text, string pattern) {
         return Regex.IsMatch(text, StringTable.ProductPatternPrefix() + pattern);
     }
 
-    public static string GetProductName(string output) {
+    public static string Humanize(string output) {
         // ANSI codes are stripped before matching. Checks run in order and the first match wins,
         // so order matters where patterns overlap.
-        string text = ReleaseParser.StripAnsi(output);
+        string text = IpaToolParser.CleanOutput(output);
         if (Matches(text, StringTable.StringEntry545())) { return StringTable.StringEntry546(); }
         if (Matches(text, StringTable.StringEntry547())) { return StringTable.StringEntry548(); }
         if (Matches(text, StringTable.StringEntry549())) { return StringTable.StringEntry550(); }

@@ -39,7 +39,7 @@ public static partial class ProgressParser
         percent = 0;
         speedText = "";
 
-        var clean = TextUtil.Clean(line).Trim();
+        var clean = IpaToolParser.CleanOutput(line).Trim();
 
         // Checked first so "PROGRESS: 63" is read as a structured line, even if it also contains a
         // percent sign.

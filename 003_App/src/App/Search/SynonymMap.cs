@@ -66,13 +66,13 @@ public sealed class SynonymMap {
     }
 
     private static bool AnyFragmentMatch(string text, string fragments) {
-        var words = p.a(text);
-        return p.a(fragments).Any(fragment => fragment.Length > 0 && words.Any(word => word.Contains(fragment)));
+        var words = Transliterator.GetVariants(text);
+        return Transliterator.GetVariants(fragments).Any(fragment => fragment.Length > 0 && words.Any(word => word.Contains(fragment)));
     }
 
     private static bool AnyWordMatch(string text, string candidates) {
-        var words = p.a(text.Trim());
-        return p.a(candidates.Trim()).Any(words.Contains);
+        var words = Transliterator.GetVariants(text.Trim());
+        return Transliterator.GetVariants(candidates.Trim()).Any(words.Contains);
     }
 
     /// <summary>

@@ -31,7 +31,7 @@ public sealed class DeviceClient : IDeviceClient {
         var devices = new List<DeviceEntry>();
         // The empty result applies only on Mac; elsewhere the tools are run even when the files
         // are missing.
-        if (!this.IsSupported && Platform.IsMacPlatform()) {
+        if (!this.IsSupported && Platform.IsMacOS()) {
             return devices;
         }
         CommandResult listResult = await this.jobRunner.RunScript(this.ResolveTool(StringTable.StringResource829()), [StringTable.StringResource830()], null, cancellationToken);
@@ -57,20 +57,20 @@ public sealed class DeviceClient : IDeviceClient {
             string productType = productResult.Output.Trim();
             if (!Regex.IsMatch(productType, StringTable.StringResource928())) { productType = StringTable.UnknownProductType(); }
 
-            // Argument order maps id to Label, name to Value, product type to Key, its normalized
-            // name to Detail and version to Source.
+            // Argument order maps id to Udid, name to Name, product type to ProductType, its normalized
+            // name to Model and version to OsVersion.
             devices.Add(new DeviceEntry(id, name, productType, ProductNames.Normalize(productType), version));
         }
         return devices;
     }
 
     public async Task<CommandResult> ExecuteAsync(DeviceEntry device, string argument, Action<string> onLine = null, CancellationToken cancellationToken = default) {
-        CommandResult result = await this.jobRunner.RunScript(this.ResolveTool(StringTable.StringResource836()), [StringTable.StringResource855(), device.Label, StringTable.StringResource748(), argument], onLine, cancellationToken);
+        CommandResult result = await this.jobRunner.RunScript(this.ResolveTool(StringTable.StringResource836()), [StringTable.StringResource855(), device.Udid, StringTable.StringResource748(), argument], onLine, cancellationToken);
         // The retry with the alternate option runs only after a failure that wasn't cancellation.
         // onLine may receive lines from both attempts.
-        if (result.Succeeded || result.WasCancelled) {
+        if (result.IsSuccess() || result.IsCancelled()) {
             return result;
         }
-        return await this.jobRunner.RunScript(this.ResolveTool(StringTable.StringResource836()), [StringTable.StringResource855(), device.Label, StringTable.StringResource929(), argument], onLine, cancellationToken);
+        return await this.jobRunner.RunScript(this.ResolveTool(StringTable.StringResource836()), [StringTable.StringResource855(), device.Udid, StringTable.StringResource929(), argument], onLine, cancellationToken);
     }
 }

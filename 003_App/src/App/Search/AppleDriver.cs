@@ -3,11 +3,11 @@ using Microsoft.Win32;
 using App.Text;
 using Updater;
 namespace App.Search;
-public sealed class OfficeDetector
+public sealed class AppleDriver
 {
     private readonly IJobRunner _runner;
     public const string ProductId = "9NP83LWLPZ9K";
-    public OfficeDetector(IJobRunner runner)
+    public AppleDriver(IJobRunner runner)
     {
         _runner = runner;
     }
@@ -24,7 +24,7 @@ public sealed class OfficeDetector
         }
     }
     public static bool IsInstalled => GetInstalledVersions().Count > 0;
-    public static bool IsOfficeInstalled()
+    public static bool IsDriverInstalled()
     {
         // Off Windows this reports installed, so callers never try setup there.
         if (!OperatingSystem.IsWindows()) return true;

@@ -4,7 +4,7 @@ namespace App.Search;
 /// Collects candidate paths and deletes only those within a folder, with a fixed ending, written in
 /// the last 24 hours.
 /// </summary>
-public sealed class TempFileCleaner
+public sealed class RecentDownloads
 {
     public static readonly TimeSpan MaxAge = TimeSpan.FromHours(24);
     private readonly List<string> _files = new();

@@ -1,0 +1,9 @@
+using App.Search;
+
+namespace App.DeviceFiles;
+
+/// <summary>Lists the apps on a device, with their icons when asked.</summary>
+public interface IReleaseCatalog
+{
+    Task<List<AppEntry>> ListReleases(string udid, bool includeIcons = false, CancellationToken ct = default);
+}

@@ -1,0 +1,4 @@
+namespace Updater;
+
+/// <summary>Passed to the usage tracker and quota; it has no settings yet.</summary>
+public sealed class UsagePolicy { }
