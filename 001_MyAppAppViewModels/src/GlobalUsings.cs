@@ -4,3 +4,4 @@ global using App.DeviceFiles;
 global using App.Search;
 global using MyApp.Core.Services;
 global using Updater;
+global using MyApp.Core.IpaTool;

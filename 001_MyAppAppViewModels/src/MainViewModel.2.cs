@@ -17,7 +17,7 @@ namespace MyApp.App.ViewModels;
 public sealed partial class MainViewModel : ObservableObject
 {
     [ObservableProperty] private bool _dateNewestFirst = true;
-    private AliasStore _aliases = AliasStore.A();
+    private SynonymMap _aliases = SynonymMap.Default;
     private string _aliasStamp = "?";
     private readonly RecentDownloads _recent = new();
     private List<AppItem> _all = new();
@@ -57,9 +57,9 @@ public sealed partial class MainViewModel : ObservableObject
     private string _pendingEmail = "", _pendingPassword = "";
 
     [ObservableProperty] private string _licenseStatusText = "", _licenseHint = "", _licenseKeyInput = "", _licenseShort = "";
-    public string MachineCode => _license.B();
-    public bool CanBuy => !string.IsNullOrWhiteSpace(_license.A()?.b());
-    public bool LicensingEnabled => _license.A() is not null;
+    public string MachineCode => _license.GetProductName();
+    public bool CanBuy => !string.IsNullOrWhiteSpace(_license.Options?.ServerUrl);
+    public bool LicensingEnabled => _license.Options is not null;
 
     [ObservableProperty] private string _doneTitle = "", _doneText = "";
     private List<string> _lastNewFiles = new();
@@ -120,11 +120,11 @@ public sealed partial class MainViewModel : ObservableObject
     /// </summary>
     public void Log(string line)
     {
-        string text = IpaToolParser.A(line).TrimEnd();
+        string text = IpaToolParser.CleanOutput(line).TrimEnd();
         if (text.Length == 0) return;
         // While busy, lines that parse as progress update the progress bar instead of the log, so
         // they are never stored as log text.
-        if (IsBusy && ProgressParser.A(text, out double p, out string detail))
+        if (IsBusy && ProgressParser.TryParseProgress(text, out double p, out string detail))
         {
             // The first parsed progress switches the bar to determinate until something sets the
             // flag back.
@@ -146,7 +146,7 @@ public sealed partial class MainViewModel : ObservableObject
 
     private readonly Dictionary<string, object> _iconImages = new();
     private readonly HashSet<string> _iconTried = new();
-    private readonly Dictionary<string, List<PhoneApp>> _phoneIcons = new();
+    private readonly Dictionary<string, List<AppEntry>> _phoneIcons = new();
     private string _phoneIconsKey = "";
 
     [ObservableProperty] private string _installHint = "";
@@ -163,7 +163,7 @@ public sealed partial class MainViewModel : ObservableObject
     private List<string> _mediaCopied = new();
 
     public Func<IEnumerable<string>, CancellationToken, Task<Dictionary<string, string>>>? TrackIdLookup { get; set; }
-        = (ids, ct) => StoreSearch.A(ids, ct);
+        = (ids, ct) => StoreSearch.ResolveIdsAsync(ids, ct);
 
     public ObservableCollection<RestoreRow> RestoreRows { get; } = new();
     [ObservableProperty] private string _restoreHint = "", _restoreMissing = "";
@@ -185,18 +185,18 @@ public sealed partial class MainViewModel : ObservableObject
     public ObservableCollection<FileRow> FileRows { get; } = new();
 
     public MainViewModel(
-        AppPaths paths, IpaTool ipatool, Keychain keychain, string passphrase, LicenseService license,
-        DownloadService downloads, DeviceService deviceService, InstallService install, AppleDriver driver, AppSettings settings, Diagnostics2 diagnostics,
-        DriverInstaller driverInstaller, IPlatformServices platform,
+        AppPaths paths, IpaTool ipatool, SecureFileStore keychain, string passphrase, LicenseCache license,
+        BatchDownloader downloads, IDeviceClient deviceService, InstallService install, AppleDriver driver, AppSettings settings, Diagnostics2 diagnostics,
+        ITunesInstaller driverInstaller, IPlatformServices platform,
         ServiceHooks? service = null)
     {
         _platform = platform;
         _driverInstaller = driverInstaller;
         _diagnostics = diagnostics;
         _settings = settings;
-        _autoLogout = settings.A();
-        if (!string.IsNullOrWhiteSpace(settings.C())) _mediaFolder = settings.C();
-        _deleteRecentOnExit = settings.a();
+        _autoLogout = settings.AutoLogout;
+        if (!string.IsNullOrWhiteSpace(settings.MediaFolderPath)) _mediaFolder = settings.MediaFolderPath;
+        _deleteRecentOnExit = settings.DeleteRecentOnExit;
         _paths = paths; _ipatool = ipatool; _keychain = keychain; _passphrase = passphrase;
         _license = license; _downloads = downloads; _deviceService = deviceService;
         _install = install; _driver = driver;
@@ -209,7 +209,7 @@ public sealed partial class MainViewModel : ObservableObject
 
     public async Task InitializeAsync()
     {
-        if (!System.IO.File.Exists(_paths.G())) Log("Не найден ipatool: " + _paths.G());
+        if (!System.IO.File.Exists(_paths.GetExecutableEntryPath())) Log("Не найден ipatool: " + _paths.GetExecutableEntryPath());
         UpdateLicenseUi();
         // _initializing is cleared in finally, so an account check that throws still ends the
         // initial phase.
@@ -221,8 +221,8 @@ public sealed partial class MainViewModel : ObservableObject
         await LoadSourceAsync();
         if (SimpleMode) StartPhonePoll();
         // A failure at this licence step is only logged, and the next licence call still runs.
-        try { await _license.C(default(CancellationToken)); } catch (Exception e) { Log("Лицензия: " + e.Message); }
-        await _license.A(default(CancellationToken));
+        try { await _license.RefreshLicenseAsync(default(CancellationToken)); } catch (Exception e) { Log("Лицензия: " + e.Message); }
+        await _license.InitializeAsync(default(CancellationToken));
         UpdateLicenseUi();
         await CheckServiceAsync();
     }
@@ -231,11 +231,11 @@ public sealed partial class MainViewModel : ObservableObject
     {
         try
         {
-            AccountInfo st = await _ipatool.A(default);
-            IsLoggedIn = st.a();
+            AccountInfo st = await _ipatool.GetAccountAsync(default);
+            IsLoggedIn = st.IsLoggedIn;
             // A null result or a signed-out state both show the same not-signed-in text.
-            AccountText = (st is not null && st.a() ? st.B() : null) ?? "Не выполнен вход";
-            _license.C(st is not null && st.a() ? st.B() : null);
+            AccountText = (st is not null && st.IsLoggedIn ? st.Email : null) ?? "Не выполнен вход";
+            _license.SetLicenseKey(st is not null && st.IsLoggedIn ? st.Email : null);
         }
         catch (Exception e) { IsLoggedIn = false; AccountText = "Не выполнен вход"; Log("Проверка входа: " + e.Message); }
     }
@@ -247,7 +247,7 @@ public sealed partial class MainViewModel : ObservableObject
         // connected iPhone.
         if (SourceIndex == 0)
         {
-            items = AppListDeduplicator.A(AppListDeduplicator.a(_paths.d()));
+            items = CatalogReader.DistinctById(CatalogReader.LoadFile(_paths.AppsListPath));
             if (items.Count == 0) Log("Список Files/AppsList.txt пуст или не найден.");
         }
         else if (SourceIndex == 2)
@@ -256,15 +256,15 @@ public sealed partial class MainViewModel : ObservableObject
             // Devices are listed only when none are known yet, so devices already in the list are
             // not looked up again.
             if (DeviceRows.Count == 0)
-                try { foreach (PhoneDevice d in await _deviceService.A(default)) DeviceRows.Add(new DeviceRow(d)); } catch (Exception e) { Log("Поиск устройств: " + e.Message); }
-            PhoneDevice? dev = SelectedDevice();
+                try { foreach (DeviceEntry d in await _deviceService.GetDevicesAsync(default)) DeviceRows.Add(new DeviceRow(d)); } catch (Exception e) { Log("Поиск устройств: " + e.Message); }
+            DeviceEntry? dev = SelectedDevice();
             if (dev is null) { Log("Подключите iPhone и отметьте его в окне «На устройство»."); SetItems(new()); return; }
             try
             {
-                List<PhoneApp> raw = await PhoneAppsReader.A(dev.a(), false, default);
-                // Phone apps are sorted by a.b() descending, then by name ignoring case.
-                items = raw.OrderByDescending(a => a.b()).ThenBy(a => a.B(), StringComparer.CurrentCultureIgnoreCase)
-                    .Select(a => new CatalogApp(a.B(), a.a(), "", a.D(), a.d())).ToList();
+                List<AppEntry> raw = await PhoneAppsReader.ListReleases(dev.Udid, false, default);
+                // Phone apps are sorted offloaded first, then by name ignoring case.
+                items = raw.OrderByDescending(a => a.IsOffloaded).ThenBy(a => a.Name, StringComparer.CurrentCultureIgnoreCase)
+                    .Select(a => new CatalogApp(a.Name, a.BundleId, "", a.AppleId, a.AppStoreId)).ToList();
                 Log($"Приложений на iPhone: {items.Count}");
                 SetItems(items);
             }
@@ -283,12 +283,12 @@ public sealed partial class MainViewModel : ObservableObject
             // the saved history file is read.
             List<CatalogApp>? cached = _historyCache is { } c && c.Account == AccountText
                 ? c.Apps
-                : HistoryStore.Load(HistoryStore.PathFor(_paths.a(), AccountText))?.Item2;
+                : HistoryStore.Load(HistoryStore.PathFor(_paths.AppDataDirectory(), AccountText))?.Item2;
             if (cached is { Count: > 0 })
             {
                 // A saved filtered view for this account is shown first if it is not empty; the
                 // full list is then refreshed in the background without blocking.
-                List<CatalogApp>? view = HistoryStore.Load(HistoryStore.PathFor(Path.Combine(_paths.a(), "history-view"), AccountText))?.Item2;
+                List<CatalogApp>? view = HistoryStore.Load(HistoryStore.PathFor(Path.Combine(_paths.AppDataDirectory(), "history-view"), AccountText))?.Item2;
                 SetItems(view is { Count: > 0 } ? view : cached);
                 // Not awaited, so the list appears at once.
                 RefreshHistoryInBackgroundAsync(AccountText);
@@ -316,7 +316,7 @@ public sealed partial class MainViewModel : ObservableObject
         // Only purchase history for a signed-in user is saved as the history view that the loader
         // above shows first.
         if (IsLoggedIn && SourceIndex == 1)
-            HistoryStore.Save(HistoryStore.PathFor(Path.Combine(_paths.a(), "history-view"), AccountText), 2008, items);
+            HistoryStore.Save(HistoryStore.PathFor(Path.Combine(_paths.AppDataDirectory(), "history-view"), AccountText), 2008, items);
 
         ApplyFilter();
         RefreshIpaPresence();
@@ -327,7 +327,7 @@ public sealed partial class MainViewModel : ObservableObject
 
     private void ApplyFilter()
     {
-        var shown = SearchFilter.A(_all, SearchText, a => a.Name, a => a.Id, CurrentAliases());
+        var shown = SearchFilter.Apply(_all, SearchText, a => a.Name, a => a.Id, CurrentAliases());
         Shown.Clear();
         foreach (AppItem a in OrderForDisplay(shown)) Shown.Add(a);
         OnPropertyChanged(nameof(DateHeader));
@@ -369,8 +369,8 @@ public sealed partial class MainViewModel : ObservableObject
         if (selected.Count == 0) { Log("Выберите приложения в списке."); return; }
         if (!IsLoggedIn) { Log("Сначала войдите в аккаунт Apple (кнопка «Войти»)."); OpenLogin(); return; }
         // The licence is checked against the number of apps selected before any download starts.
-        LicenseCheck check = _license.A(selected.Count);
-        if (!check.a()) { Log(check.B()); OpenLicense(check.B()); return; }
+        CheckResult check = _license.CheckQuota(selected.Count);
+        if (!check.Allowed) { Log(check.Reason); OpenLicense(check.Reason); return; }
 
         _cts = new CancellationTokenSource();
         IsBusy = true;
@@ -383,18 +383,18 @@ public sealed partial class MainViewModel : ObservableObject
                 ProgressText = "Подождите, догружаю список покупок…";
                 await WaitHistoryAsync();
             }
-            DownloadResult res = await _downloads.A(selected, Log,
+            DownloadResult res = await _downloads.DownloadAsync(selected, Log,
                 (i, n, name) => _ui.Post(_ => ProgressText = $"[{i}/{n}] {name}", null), _cts.Token);
-            TrackDownloads(res.a());
-            Log(res.b() ? "Операция отменена." : "Готово.");
-            if (!res.b())
+            TrackDownloads(res.Files);
+            Log(res.Cancelled ? "Операция отменена." : "Готово.");
+            if (!res.Cancelled)
             {
                 // In simple mode, a run with downloads and no failures keeps the files for
                 // installing without opening the result dialog.
-                if (SimpleMode && res.a().Count > 0 && res.B().Count == 0) { _lastNewFiles = res.a(); }
+                if (SimpleMode && res.Files.Count > 0 && res.Failed.Count == 0) { _lastNewFiles = res.Files; }
                 else ShowDone(res);
             }
-            if (res.C() is not null) OpenLicense(res.C()!);
+            if (res.LicenseRequired is not null) OpenLicense(res.LicenseRequired!);
         }
         catch (Exception e) { Log("Ошибка: " + e.Message); }
         finally { IsBusy = false; ProgressText = ""; _cts.Dispose(); _cts = null; UpdateLicenseUi(); }
@@ -407,22 +407,22 @@ public sealed partial class MainViewModel : ObservableObject
     {
         // Nothing downloaded and nothing failed means no dialog is shown, and the previous file
         // list is kept.
-        if (res.a().Count == 0 && res.B().Count == 0) return;
-        _lastNewFiles = res.a();
+        if (res.Files.Count == 0 && res.Failed.Count == 0) return;
+        _lastNewFiles = res.Files;
         var sb = new System.Text.StringBuilder();
-        if (res.a().Count > 0)
+        if (res.Files.Count > 0)
         {
-            sb.AppendLine($"Загружено: {res.a().Count}");
-            foreach (string f in res.a()) sb.AppendLine("  • " + Path.GetFileName(f));
+            sb.AppendLine($"Загружено: {res.Files.Count}");
+            foreach (string f in res.Files) sb.AppendLine("  • " + Path.GetFileName(f));
         }
-        if (res.B().Count > 0)
+        if (res.Failed.Count > 0)
         {
-            sb.AppendLine($"Не удалось: {res.B().Count}");
-            foreach (DownloadFailure f in res.B()) sb.AppendLine($"  • {f.a()}: {f.B()}");
+            sb.AppendLine($"Не удалось: {res.Failed.Count}");
+            foreach (DownloadFailure f in res.Failed) sb.AppendLine($"  • {f.Name}: {f.Error}");
         }
-        DoneTitle = res.a().Count > 0 ? "IPA-файл загружен" : "Загрузить не удалось";
+        DoneTitle = res.Files.Count > 0 ? "IPA-файл загружен" : "Загрузить не удалось";
         DoneText = sb.ToString().TrimEnd();
-        DoneCanInstall = res.a().Count > 0;
+        DoneCanInstall = res.Files.Count > 0;
         IsDoneOpen = true;
     }
 
@@ -436,18 +436,18 @@ public sealed partial class MainViewModel : ObservableObject
     {
         try
         {
-            System.IO.Directory.CreateDirectory(_paths.a());
+            System.IO.Directory.CreateDirectory(_paths.AppDataDirectory());
             // The sample file is only written when none exists, so the user's edits are never
             // overwritten. The UTF-8 BOM is written with it.
-            if (!System.IO.File.Exists(_paths.e()))
-                System.IO.File.WriteAllText(_paths.e(),
+            if (!System.IO.File.Exists(_paths.AliasesLocalCsv))
+                System.IO.File.WriteAllText(_paths.AliasesLocalCsv,
                     "# Свои синонимы для поиска. Формат одной строки:  слово для поиска: что ещё показывать\n# Пример:  альфа: апгрейд, =вместе\n#   - слово из списка ищется внутри названия приложения;\n#   - знак = перед словом значит: название целиком совпадает (например, =онлайн);\n#   - строки с # в начале пропускаются.\n# Изменения подхватываются сразу, перезапускать программу не нужно.\n\n",
                     new UTF8Encoding(true));
             // Resetting the stamp to "?" makes the aliases reload, so edits made in the editor
             // take effect in the filter right away.
-            if (EditAliases is not null) { EditAliases(_paths.e()); _aliasStamp = "?"; ApplyFilter(); }
-            else Process.Start(new ProcessStartInfo(_paths.e()) { UseShellExecute = true });
-            Log("Файл синонимов поиска: " + _paths.e());
+            if (EditAliases is not null) { EditAliases(_paths.AliasesLocalCsv); _aliasStamp = "?"; ApplyFilter(); }
+            else Process.Start(new ProcessStartInfo(_paths.AliasesLocalCsv) { UseShellExecute = true });
+            Log("Файл синонимов поиска: " + _paths.AliasesLocalCsv);
         }
         catch (Exception e) { Log("Не удалось открыть файл синонимов: " + e.Message); }
     }
@@ -469,14 +469,14 @@ public sealed partial class MainViewModel : ObservableObject
         string version = v is null ? "?" : $"{v.Major}.{v.Minor}.{v.Build}";
         // The support address from the licence data is used when it is set; otherwise the default
         // one is used.
-        string email = string.IsNullOrWhiteSpace(_license.A()?.c()) ? DefaultSupportEmail : _license.A()!.c();
+        string email = string.IsNullOrWhiteSpace(_license.Options?.SupportEmail) ? DefaultSupportEmail : _license.Options!.SupportEmail!;
         OpenUrl(SupportMailto(email, version, System.Runtime.InteropServices.RuntimeInformation.OSDescription));
         LicenseHint = "Открылось письмо для поддержки (" + email + "). Если почтовая программа не открылась, напишите на этот адрес сами.";
     }
 
     private void TrackDownloads(IEnumerable<string> files)
     {
-        _recent.A(files);
+        _recent.AddUnique(files);
         RefreshIpaPresence();
     }
 
@@ -498,7 +498,7 @@ public sealed partial class MainViewModel : ObservableObject
         {
             // The folder scan runs off the UI thread; the results are applied to the items back on
             // it after the await.
-            HashSet<string> present = await Task.Run(() => IpaPresence.B(_paths.B()));
+            HashSet<string> present = await Task.Run(() => FileManifest.CollectIds(_paths.AppsDir));
             foreach (AppItem a in _all) a.HasLocalIpa = present.Contains(a.Id);
         }
         catch { }
@@ -508,8 +508,8 @@ public sealed partial class MainViewModel : ObservableObject
     private void DeleteRecentIfEnabled()
     {
         // Nothing is done when the setting is off or no recent downloads were recorded.
-        if (!DeleteRecentOnExit || _recent.A() == 0) return;
-        List<string> deleted = _recent.A(_paths.B(), (DateTime?)null);
+        if (!DeleteRecentOnExit || _recent.Count == 0) return;
+        List<string> deleted = _recent.DeleteStaleFiles(_paths.AppsDir, (DateTime?)null);
         if (deleted.Count > 0) Log($"Удалено недавно скачанных файлов: {deleted.Count}");
     }
 }

@@ -34,7 +34,7 @@ public sealed partial class MainViewModel : ObservableObject
         try
         {
             Directory.CreateDirectory(_paths.AppsDir);
-            FileRevealer.RevealDownloaded(_paths.AppsDir, _lastNewFiles);
+            FileRevealer.RevealInExplorer(_paths.AppsDir, _lastNewFiles);
         }
         catch (Exception ex) { Log("Не удалось открыть папку: " + ex.Message); }
     }
@@ -176,7 +176,7 @@ public sealed partial class MainViewModel : ObservableObject
             await WaitHistoryAsync();      // и дождаться её (иначе она могла бы вернуть данные аккаунта)
             try { await _ipatool.LogoutAsync(); }
             catch (Exception ex) { Log("Выход: " + ex.Message); }
-            _keychain.Clear();
+            _keychain.Delete();
             _historyCache = null;          // чужой аккаунт — историю прошлого забываем
             _relevantOld = null;
             _showAllHistory = false;
@@ -227,10 +227,10 @@ public sealed partial class MainViewModel : ObservableObject
     {
         var st = _license.GetStatus();
         LicenseStatusText = st.Description();
-        LicenseShort = !st.Active ? "" :
-            st.IsLicensed ? "Лицензия" : $"Пробный: {st.DaysLeft()}";
-        LicenseLicensed = st.Active && st.IsLicensed;
-        LicenseSavedText = LicenseLicensed && !string.IsNullOrEmpty(_license.SavedKey()) ? "Твой ключ: " + _license.SavedKey() : "";
+        LicenseShort = !st.IsConfigured() ? "" :
+            st.HasLicense() ? "Лицензия" : $"Пробный: {st.GetRemaining()}";
+        LicenseLicensed = st.IsConfigured() && st.HasLicense();
+        LicenseSavedText = LicenseLicensed && !string.IsNullOrEmpty(_license.StoredKey) ? "Твой ключ: " + _license.StoredKey : "";
         OnPropertyChanged(nameof(LicensingEnabled));
     }
 
@@ -264,7 +264,7 @@ public sealed partial class MainViewModel : ObservableObject
         if (!await AskAsync("Выйти из лицензии",
             "Программа забудет лицензию на этом компьютере. Чтобы вернуть её, придётся снова ввести ключ.\n\nКлюч записан? Выйти?"))
             return;
-        _license.Logout();
+        _license.ClearCache();
         UpdateLicenseUi();
         LicenseHint = "Вышел из лицензии. Чтобы вернуться, вставь ключ и нажми «Активировать».";
     }
@@ -281,16 +281,16 @@ public sealed partial class MainViewModel : ObservableObject
         LicenseHint = "Проверка ключа...";
         try
         {
-            var result = await _license.ActivateAsync(LicenseKeyInput);
+            var result = await _license.ImportKeyAsync(LicenseKeyInput);
             UpdateLicenseUi();
-            if (result.Ok)
+            if (result.IsValid())
             {
                 LicenseKeyInput = "";
                 LicenseHint = "Лицензия активирована.";
             }
             else
             {
-                LicenseHint = result.Message;
+                LicenseHint = result.GetMessage();
             }
         }
         finally
@@ -322,7 +322,7 @@ public sealed partial class MainViewModel : ObservableObject
     [RelayCommand]
     private async Task InviteAsync()
     {
-        if (!_license.ReferralsEnabled)
+        if (!_license.HasStoredKey())
         {
             OpenUrl(_license.Server?.ReferralTermsUrl);
             return;
@@ -331,7 +331,7 @@ public sealed partial class MainViewModel : ObservableObject
         LicenseHint = "Загрузка бонусов...";
         try
         {
-            var stats = await _license.FetchReferralStatsAsync();
+            var stats = await _license.FetchLicenseDetailsAsync();
             if (stats == null || string.IsNullOrEmpty(stats.Code))
             {
                 LicenseHint = "Не удалось получить бонусы: проверьте интернет и повторите.";
@@ -499,7 +499,7 @@ public sealed partial class MainViewModel : ObservableObject
             if (apps != null && IsLoggedIn && AccountText == account && SourceIndex == 1)
             {
                 // склеиваем с тем, что уже есть
-                SetItems(HistoryFetcher.SortApps(AppListDeduplicator.Distinct(apps.Concat(_all.Select(x => x.App)))));
+                SetItems(HistoryFetcher.SortApps(CatalogReader.DistinctById(apps.Concat(_all.Select(x => x.App)))));
                 StartRelevanceCheck();
             }
         }
@@ -540,7 +540,7 @@ public sealed partial class MainViewModel : ObservableObject
         // shows under another.
         var have = _historyCache is { Account: var a } && a == account ? _historyCache : null;
         // С диска история читается один раз за сессию.
-        var diskPath = HistoryStore.PathFor(_paths.SupportDir, account);
+        var diskPath = HistoryStore.PathFor(_paths.AppDataDirectory(), account);
         // The disk is read only while no cache exists for this account. After the first load or
         // save, _historyCache takes over.
         if (have == null && IsLoggedIn)
@@ -626,7 +626,7 @@ public sealed partial class MainViewModel : ObservableObject
                 var before = merged ?? new List<CatalogApp>();
                 // New results are put first before Distinct, so for each duplicate the freshly
                 // fetched copy is the one expected to survive the merge.
-                merged = HistoryFetcher.SortApps(AppListDeduplicator.Distinct(result.Apps.Concat(before)));
+                merged = HistoryFetcher.SortApps(CatalogReader.DistinctById(result.Apps.Concat(before)));
             }
             merged ??= new List<CatalogApp>();
             // The account is checked again after the loop, because an empty ranges list or the
@@ -696,7 +696,7 @@ public sealed partial class MainViewModel : ObservableObject
             await Task.Delay(350, cts.Token);
             foreach (var id in ids)
                 _iconTried.Add(id);
-            await IconLoader!(ids, System.IO.Path.Combine(_paths.SupportDir, "icons"), (id, bytes) =>
+            await IconLoader!(ids, System.IO.Path.Combine(_paths.AppDataDirectory(), "icons"), (id, bytes) =>
             {
                 // The icon callback may arrive off the UI thread, so the image is created and
                 // assigned through _ui.
@@ -734,7 +734,7 @@ public sealed partial class MainViewModel : ObservableObject
         _phoneIconsBusy = true;
         try
         {
-            var devices = await _deviceService.ListAsync();
+            var devices = await _deviceService.GetDevicesAsync();
             if (devices.Count == 0) return;
             // Only the first connected device is used.
             await ApplyPhoneIconsAsync(devices[0].Udid);

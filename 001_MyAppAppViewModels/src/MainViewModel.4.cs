@@ -61,7 +61,7 @@ public sealed partial class MainViewModel : ObservableObject
             // Newest first; files with the same date are ordered by name with ordinal comparison,
             // so the order is stable between runs.
             _mediaAll = files
-                .OrderByDescending(f => f.Date)
+                .OrderByDescending(f => f.Modified)
                 .ThenBy(f => f.Name, StringComparer.Ordinal)
                 .Select(f => new MediaRow(f))
                 .ToList();
@@ -111,7 +111,7 @@ public sealed partial class MainViewModel : ObservableObject
         var cts = _thumbCts = new CancellationTokenSource();
         // Throws on duplicate paths, because ToDictionary needs unique keys. The map is built once
         // so each thumbnail finds its row without a scan.
-        var byPath = _mediaAll.ToDictionary(r => r.File.Path, r => r);
+        var byPath = _mediaAll.ToDictionary(r => r.File.Location, r => r);
         var files = _mediaAll.Select(r => r.File).ToList();
         try
         {
@@ -121,7 +121,7 @@ public sealed partial class MainViewModel : ObservableObject
                     // This is checked again on the UI thread, because a post queued before
                     // cancellation can still run after it.
                     if (cts.IsCancellationRequested) return;
-                    if (byPath.TryGetValue(f.Path, out var row)) row.Thumb = _platform.CreateImage(bytes);
+                    if (byPath.TryGetValue(f.Location, out var row)) row.Thumb = _platform.CreateImage(bytes);
                 }, null), cts.Token);
         }
         catch (OperationCanceledException)
@@ -155,7 +155,7 @@ public sealed partial class MainViewModel : ObservableObject
         // Sums the byte sizes of all chosen files for the summary. For example, 3 files of 2 MiB
         // each give 6 MiB.
         long total = chosen.Sum(f => f.Size);
-        MediaHint = $"Выгружаем {chosen.Count} файл(ов), {ByteFormatter.MiB(total)}…";
+        MediaHint = $"Выгружаем {chosen.Count} файл(ов), {FileUtils.FormatByteSize(total)}…";
         try
         {
             var copied = await PhoneMediaReader.ExportAsync(_mediaDevice.Udid, chosen, MediaFolder,
@@ -266,16 +266,16 @@ public sealed partial class MainViewModel : ObservableObject
     }
 
     /// <summary>Подключённое устройство, отмеченное в окне «На устройство».</summary>
-    private PhoneDevice? SelectedDevice()
+    private DeviceEntry? SelectedDevice()
     {
-        PhoneDevice? d = DeviceRows.FirstOrDefault(r => r.IsSelected)?.Device;
+        DeviceEntry? d = DeviceRows.FirstOrDefault(r => r.IsSelected)?.Device;
         // With exactly one connected device, that device is used even if it isn't ticked.
         if (d is null && DeviceRows.Count == 1) d = DeviceRows[0].Device;
         return d;
     }
 
     /// <summary>Задаётся хостом (напр. iOS): список приложений с устройства по USB.</summary>
-    public AppListReader? PhoneAppsReader { get; set; }
+    public IReleaseCatalog? PhoneAppsReader { get; set; }
 
     [RelayCommand]
     private async Task OpenPhoneAppsAsync()
@@ -297,7 +297,7 @@ public sealed partial class MainViewModel : ObservableObject
         PhoneAppsHint = "Читаем список приложений с iPhone…";
         try
         {
-            var apps = await PhoneAppsReader.ListAsync(device.Udid, true);
+            var apps = await PhoneAppsReader.ListReleases(device.Udid, true);
             // Offloaded apps come first, then the rest by name, ignoring case in the current
             // culture.
             foreach (var a in apps.OrderByDescending(a => a.IsOffloaded).ThenBy(a => a.Name, StringComparer.CurrentCultureIgnoreCase))
@@ -364,27 +364,27 @@ public sealed partial class MainViewModel : ObservableObject
             }
             catch { }
             // Takes the first candidate from the first match for this single app.
-            var app = AppMatcher.Match(new[] { phone }, history, ids).SelectMany(m => m.Candidates).FirstOrDefault();
+            var app = AppMatcher.MatchBundles(new[] { phone }, history, ids).SelectMany(m => m.GetApps()).FirstOrDefault();
             if (app is null)
             {
                 PhoneAppsHint = $"«{phone.Name}» не найдено в истории покупок: вероятно, оно куплено с другого Apple ID.";
                 return;
             }
             // The license is checked before downloading, so no download starts without it.
-            var license = _license.Check(1);
-            if (!license.IsOk)
+            var license = _license.CheckQuota(1);
+            if (!license.Allowed)
             {
                 IsPhoneAppsOpen = false;
-                OpenLicense(license.Error);
+                OpenLicense(license.Reason);
                 return;
             }
             ProgressText = "Скачивание: " + app.Name;
             var batch = await _downloads.DownloadAsync(new[] { app }, Log, (cur, tot, name) =>
                 _ui.Post(_ => ProgressText = "Скачивание: " + name, null), _cts.Token);
-            if (batch.AccountMismatch is not null)
+            if (batch.LicenseRequired is not null)
             {
                 IsPhoneAppsOpen = false;
-                OpenLicense(batch.AccountMismatch);
+                OpenLicense(batch.LicenseRequired);
                 return;
             }
             if (batch.Cancelled)
@@ -392,25 +392,25 @@ public sealed partial class MainViewModel : ObservableObject
                 PhoneAppsHint = "Загрузка отменена.";
                 return;
             }
-            if (batch.Errors.Count > 0)
+            if (batch.Failed.Count > 0)
             {
-                PhoneAppsHint = "Не удалось скачать «" + phone.Name + "»: " + batch.Errors[0].Message;
+                PhoneAppsHint = "Не удалось скачать «" + phone.Name + "»: " + batch.Failed[0].Error;
                 return;
             }
             // Only IPA files from this batch are installed. Paths are compared without regard to
             // case.
-            var files = _install.ListIpaFiles(null).Where(f => batch.Paths.Any(p => string.Equals(p, f.FullName, StringComparison.OrdinalIgnoreCase))).ToList();
+            var files = _install.ListIpaFiles(null).Where(f => batch.Files.Any(p => string.Equals(p, f.FullName, StringComparison.OrdinalIgnoreCase))).ToList();
             if (files.Count == 0)
             {
                 PhoneAppsHint = "IPA скачан, но файл не найден в папке Apps.";
                 return;
             }
             // A second license check runs on the actual file names before installing.
-            var licenseOk = _license.Check(files.Select(f => f.Name).ToArray());
-            if (!licenseOk.IsOk)
+            var licenseOk = _license.CheckNewLines(files.Select(f => f.Name).ToArray());
+            if (!licenseOk.Allowed)
             {
                 IsPhoneAppsOpen = false;
-                OpenLicense(licenseOk.Error);
+                OpenLicense(licenseOk.Reason);
                 return;
             }
             ProgressText = "Установка на iPhone: " + app.Name;
@@ -431,7 +431,7 @@ public sealed partial class MainViewModel : ObservableObject
             {
                 // On failure the files are kept and recorded, so they can be installed later from
                 // «На устройство».
-                TrackDownloads(batch.Paths);
+                TrackDownloads(batch.Files);
                 PhoneAppsHint = $"«{phone.Name}» не установилось. Подробности в журнале.";
             }
         }
@@ -480,15 +480,15 @@ public sealed partial class MainViewModel : ObservableObject
         if (!IsLoggedIn) { PhoneAppsHint = "Для скачивания нужен вход в аккаунт Apple (кнопка «Войти»)."; return; }
         if (_ipatool is not BundleIdDownloader bundles) { PhoneAppsHint = "Скачивание по bundle ID недоступно в этой сборке."; return; }
 
-        var license = _license.Check(1);
-        if (!license.IsOk) { IsPhoneAppsOpen = false; OpenLicense(license.Error); return; }
+        var license = _license.CheckQuota(1);
+        if (!license.Allowed) { IsPhoneAppsOpen = false; OpenLicense(license.Reason); return; }
 
         _cts = new CancellationTokenSource();
         IsBusy = true;
         try
         {
             // 1) берём официальные данные из App Store по bundle ID
-            StoreApp? store = null;
+            LexiconEntry? store = null;
             try
             {
                 var found = await StoreSearch.LookupAsync(new[] { row.BundleId }, _cts.Token);
@@ -580,9 +580,9 @@ public sealed partial class MainViewModel : ObservableObject
                 ? $"Скачивание IPA из истории: {historyMatch.Name} (ID {historyMatch.Id}) → {path}"
                 : "Скачивание IPA по bundle ID: " + store!.BundleId + " → " + path);
             var result = historyMatch is not null
-                ? await _ipatool.DownloadAppAsync(historyMatch.Id, null, Log, _cts.Token)
+                ? await _ipatool.DownloadAppAsync(historyMatch.Id, path, Log, _cts.Token)
                 : await bundles.DownloadBundleAsync(store!.BundleId, path, Log, _cts.Token);
-            if (result.IsOk)
+            if (result.Ok)
             {
                 TrackDownloads(new[] { path });
                 PhoneAppsHint = "IPA скачан: " + Path.GetFileName(path) + ". Файл лежит в папке Apps, его можно установить через «На устройство».";

@@ -33,7 +33,7 @@ public sealed partial class MainViewModel : ObservableObject
         }
         // The licence is checked against the number of rows before anything downloads, so a
         // refusal stops the whole batch.
-        var licenseInfo = _license.Check(selected.Count);
+        var licenseInfo = _license.CheckQuota(selected.Count);
         if (!licenseInfo.Allowed)
         {
             Log(licenseInfo.Reason!);
@@ -64,8 +64,8 @@ public sealed partial class MainViewModel : ObservableObject
                 {
                     try
                     {
-                        var idPath = Path.Combine(_paths.DownloadsDir, SafeFileName(name) + "_" + row.AppStoreId + ".ipa");
-                        var idDl = await shownDownloader.DownloadShownAsync(row.AppStoreId, idPath, msg => Log(msg), _cts.Token);
+                        var idPath = Path.Combine(_paths.AppsDir, SafeFileName(name) + "_" + row.AppStoreId + ".ipa");
+                        var idDl = await shownDownloader.DownloadAppAsync(row.AppStoreId, idPath, msg => Log(msg), _cts.Token);
                         // A download by the shown ID that succeeds skips the bundle lookup. A
                         // failure or exception only logs and falls through to the later routes.
                         if (idDl.Ok) { done.Add(name); files.Add(idPath); continue; }
@@ -74,7 +74,7 @@ public sealed partial class MainViewModel : ObservableObject
                     catch (Exception ex) { Log($"Скачивание по App Store ID: {ex.Message}"); }
                 }
 
-                StoreApp? store = null;
+                LexiconEntry? store = null;
                 try
                 {
                     var found = await StoreSearch.LookupAsync([bundle], _cts.Token);
@@ -143,14 +143,14 @@ public sealed partial class MainViewModel : ObservableObject
                 // underscores. This keeps packages of different apps with the same display name
                 // from overwriting each other.
                 var path = historyMatch is not null
-                    ? Path.Combine(_paths.DownloadsDir, SafeFileName(name) + "_history_" + historyMatch.Id + ".ipa")
-                    : Path.Combine(_paths.DownloadsDir, SafeFileName(store!.Name) + "_" +
+                    ? Path.Combine(_paths.AppsDir, SafeFileName(name) + "_history_" + historyMatch.Id + ".ipa")
+                    : Path.Combine(_paths.AppsDir, SafeFileName(store!.Name) + "_" +
                         (string.IsNullOrWhiteSpace(store.BundleId) ? bundle : store.BundleId).Replace('.', '_') + ".ipa");
                 IpaTransferResult dl;
                 if (historyMatch is not null)
-                    dl = await shownDownloader.DownloadShownAsync(historyMatch.Id, path, msg => Log(msg), _cts.Token);
+                    dl = await shownDownloader.DownloadAppAsync(historyMatch.Id, path, msg => Log(msg), _cts.Token);
                 else
-                    dl = await shownDownloader.DownloadShownBundleAsync(store!.BundleId, path, msg => Log(msg), _cts.Token);
+                    dl = await shownDownloader.DownloadBundleAsync(store!.BundleId, path, msg => Log(msg), _cts.Token);
                 // A history download is reported under the history name, which can differ from the
                 // name shown on the phone.
                 if (dl.Ok) { done.Add(historyMatch?.Name ?? store!.Name); files.Add(path); }
@@ -227,12 +227,12 @@ public sealed partial class MainViewModel : ObservableObject
         try
         {
             RestoreHint = "Читаем список приложений с iPhone…";
-            IReadOnlyList<PhoneApp> phoneApps;
+            IReadOnlyList<AppEntry> phoneApps;
             try
             {
                 // A read failure is shown in the dialog itself as well as logged, because the
                 // dialog stays open.
-                phoneApps = await PhoneAppsReader.ReadAppsAsync(device.Udid, false);
+                phoneApps = await PhoneAppsReader.ListReleases(device.Udid, false);
             }
             catch (Exception ex)
             {
@@ -242,7 +242,7 @@ public sealed partial class MainViewModel : ObservableObject
             }
             // Only apps flagged as removable leftovers, that is offloaded ones, are candidates for
             // restore.
-            var offloaded = phoneApps.Where(p => p.IsRemovableLeftover).ToList();
+            var offloaded = phoneApps.Where(p => p.IsOffloaded).ToList();
             Log($"На iPhone приложений: {phoneApps.Count}, из них сгружено: {offloaded.Count}");
             if (offloaded.Count == 0)
             {
@@ -264,29 +264,29 @@ public sealed partial class MainViewModel : ObservableObject
             // then relies on history alone.
             try { ids = await TrackIdLookup.Invoke(offloaded.Select(p => p.BundleId), CancellationToken.None); }
             catch (Exception ex) { Log($"Поиск в App Store: {ex.Message}"); }
-            var matches = AppMatcher.Match(offloaded, history, ids);
+            var matches = AppMatcher.MatchBundles(offloaded, history, ids);
             // One history app can match several offloaded apps. Each ID is shown once, under the
             // first phone app that matched it.
             var seen = new HashSet<string>();
             foreach (var match in matches)
-                foreach (var app in match.Matches)
+                foreach (var app in match.GetApps())
                     if (seen.Add(app.Id))
                     {
                         object? icon = null;
-                        var iconBytes = match.Phone.Icon;
+                        var iconBytes = match.GetBundle().Icon;
                         if (iconBytes is { Length: > 0 })
                             icon = _platform.CreateImage(iconBytes);
-                        var restoreRow = new RestoreRow(match.Phone.Name, app, match.InHistory, icon);
+                        var restoreRow = new RestoreRow(match.GetBundle().Name, app, match.GetIsUnique(), icon);
                         // The row change handler is attached so that ticking a row can re-evaluate
                         // the run command.
                         restoreRow.PropertyChanged += RestoreRowChanged;
                         RestoreRows.Add(restoreRow);
                     }
-            var missing = matches.Where(m => m.Matches.Count == 0).Select(m => m.Phone.Name).ToList();
+            var missing = matches.Where(m => m.GetApps().Count == 0).Select(m => m.GetBundle().Name).ToList();
             RestoreMissing = missing.Count == 0 ? ""
                 : "Не нашлись в истории покупок: " + string.Join(", ", missing) + ".";
             RestoreHint = RestoreRows.Count > 0
-                ? $"Сгружено на iPhone: {offloaded.Count}, найдено в истории: {matches.Count(m => m.Matches.Count > 0)}. " +
+                ? $"Сгружено на iPhone: {offloaded.Count}, найдено в истории: {matches.Count(m => m.GetApps().Count > 0)}. " +
                     "Показаны только приложения с тем же названием. " +
                     "Отметьте нужные (если названий несколько, выберите правильное) и нажмите «Скачать и установить»."
                 : "Ни одно сгруженное приложение не найдено в истории покупок этого аккаунта.";
@@ -324,7 +324,7 @@ public sealed partial class MainViewModel : ObservableObject
         var device = _restoreDevice;
         // _restoreDevice is set only after the restore dialog passed its device and login checks.
         if (apps.Count == 0 || device is null) return;
-        var licenseInfo = _license.Check(apps.Count);
+        var licenseInfo = _license.CheckQuota(apps.Count);
         if (!licenseInfo.Allowed)
         {
             IsRestoreOpen = false;
@@ -356,12 +356,12 @@ public sealed partial class MainViewModel : ObservableObject
 
                 // The downloader's returned paths are matched back to scanned packages
                 // case-insensitively, so only this round's files are installed.
-                var files = _install.ScanPackages(null).Where(f => dl.Files.Any(x => string.Equals(x, f.Path, StringComparison.OrdinalIgnoreCase))).ToList();
+                var files = _install.ListIpaFiles(null).Where(f => dl.Files.Any(x => string.Equals(x, f.FullName, StringComparison.OrdinalIgnoreCase))).ToList();
                 if (files.Count == 0) continue;
 
                 // A second licence check runs on the actual package names, because a download can
                 // yield files the count-based check did not cover.
-                var accepted = _license.Check(files.Select(f => f.Name));
+                var accepted = _license.CheckNewLines(files.Select(f => f.Name));
                 if (!accepted.Allowed)
                 {
                     Log(accepted.Reason!);
@@ -385,7 +385,7 @@ public sealed partial class MainViewModel : ObservableObject
                     {
                         try
                         {
-                            File.Delete(f.Path);
+                            File.Delete(f.FullName);
                             Log("Файл удалён из Apps (приложение уже на iPhone): " + f.Name);
                         }
                         catch (Exception ex)
@@ -477,9 +477,9 @@ public sealed partial class MainViewModel : ObservableObject
             var status = await _service.Client.GetAsync(_service.Platform);
             if (status is null) return;
             // A status without a banner clears any earlier server notice.
-            _serverNotice = status.Notice.HasBanner ? status.Notice.Text : "";
+            _serverNotice = status.GetLicenseInfo().HasBanner ? status.GetLicenseInfo().Text : "";
             UpdateNotice();
-            if (status.Tool is { } tool && _service.Updater.Applies(tool))
+            if (status.Product is { } tool && _service.Updater.NeedsUpdate(tool))
             {
                 await OfferToolUpdateAsync(tool);
             }
@@ -487,7 +487,7 @@ public sealed partial class MainViewModel : ObservableObject
         catch (Exception ex) { Log("Проверка состояния сервиса: " + ex.Message); }
     }
 
-    private async Task OfferToolUpdateAsync(ToolUpdateInfo tool)
+    private async Task OfferToolUpdateAsync(PackageInfo tool)
     {
         // No update is offered while another operation owns IsBusy and _cts, because this method
         // would replace them.
@@ -517,7 +517,7 @@ public sealed partial class MainViewModel : ObservableObject
                 ProgressValue = p.total > 0 ? p.done * 100.0 / p.total : 0;
                 ProgressDetail = $"{p.done / 1048576} из {p.total / 1048576} МБ";
             });
-            var outcome = await _service.Updater.ApplyAsync(tool, progress, _cts.Token);
+            var outcome = await _service.Updater.DownloadAsync(tool, progress, _cts.Token);
             Log(outcome.Detail);
             ShowToast(outcome.Ok ? "Утилита загрузки обновлена" : "Не удалось обновить утилиту: " + outcome.Detail, 6);
             // A successful update clears the tracker state, so the soft hint disappears straight
@@ -598,7 +598,7 @@ public sealed partial class MainViewModel : ObservableObject
             SimpleHint = "Клацни по нужному приложению в списке, поставь галочку.";
             return;
         }
-        var devices = new List<PhoneDevice>();
+        var devices = new List<DeviceEntry>();
         try { devices = await _deviceService.GetDevicesAsync(); }
         catch (Exception ex) { Log("Поиск устройств: " + ex.Message); }
         if (devices.Count == 0)

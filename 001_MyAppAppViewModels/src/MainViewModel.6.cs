@@ -13,13 +13,13 @@ public sealed partial class MainViewModel : ObservableObject
     partial void OnDeleteRecentOnExitChanged(bool value)
     {
         _settings.DeleteRecentOnExit = value;
-        _settings.Save(_paths.SettingsPath);
+        _settings.Save(_paths.GetSettingsPath());
     }
 
     partial void OnAutoLogoutChanged(bool value)
     {
         _settings.AutoLogout = value;
-        _settings.Save(_paths.SettingsPath);
+        _settings.Save(_paths.GetSettingsPath());
     }
 
     partial void OnSearchTextChanged(string value)
@@ -113,7 +113,7 @@ public sealed partial class MainViewModel : ObservableObject
         // unchanged.
         if (_settings == null || _settings.MediaFolderPath == value) return;
         _settings.MediaFolderPath = value;
-        _settings.Save(_paths.SettingsPath);
+        _settings.Save(_paths.GetSettingsPath());
     }
 
     partial void OnMediaFilterChanged(int value)
@@ -139,6 +139,6 @@ public sealed partial class MainViewModel : ObservableObject
     partial void OnSendFailureStatsChanged(bool value)
     {
         _settings.SendFailureStats = value;
-        _settings.Save(_paths.SettingsPath);
+        _settings.Save(_paths.GetSettingsPath());
     }
 }

@@ -52,10 +52,10 @@ public sealed partial class MainViewModel : ObservableObject
 
     private readonly AppPaths _paths;
     private readonly IpaTool _ipatool;
-    private readonly Keychain _keychain;
+    private readonly SecureFileStore _keychain;
     private readonly string _passphrase;
-    private readonly LicenseService _license;
-    private readonly DownloadService _downloads;
+    private readonly LicenseCache _license;
+    private readonly BatchDownloader _downloads;
     private readonly InstallService _install;
     private readonly AppleDriver _driver;
     private readonly AppSettings _settings;
@@ -159,9 +159,9 @@ public sealed partial class MainViewModel : ObservableObject
 
     // Файлы в папке Apps
     [ObservableProperty] private bool _isIpaListOpen;
-    private readonly DeviceService _deviceService;
+    private readonly IDeviceClient _deviceService;
 
-    private readonly DriverInstaller _driverInstaller;
+    private readonly ITunesInstaller _driverInstaller;
 
     // Если homebrew не починился сам, даём кнопку «Показать, как установить Homebrew».
     [ObservableProperty] private bool _macToolsMissing;
@@ -181,7 +181,7 @@ public sealed partial class MainViewModel : ObservableObject
     private CancellationTokenSource? _driverCts;
 
     [ObservableProperty] private double _driverProgress;
-    private PhoneDevice? _mediaDevice;
+    private DeviceEntry? _mediaDevice;
 
     // Большое окно «Фото и видео» отдельно от окна «На устройство».
     [ObservableProperty] private bool _isMediaOpen;
@@ -194,7 +194,7 @@ public sealed partial class MainViewModel : ObservableObject
     // Окно «Сгруженные приложения».
     [ObservableProperty] private bool _isRestoreOpen;
     [ObservableProperty] private bool _isRestoreLoading;   
-    private PhoneDevice? _restoreDevice;
+    private DeviceEntry? _restoreDevice;
     // Окно приложений на телефоне.
     [ObservableProperty] private bool _isPhoneAppsOpen;
     private ServiceHooks _service;
@@ -269,7 +269,7 @@ public sealed partial class MainViewModel : ObservableObject
     /// Re-reads the alias store only when either CSV file changes; the cache key joins both
     /// last-write stamps, e.g. "638400000000000000|-" when the shared file is absent.
     /// </summary>
-    private AliasStore CurrentAliases()
+    private SynonymMap CurrentAliases()
     {
         // A missing or unreadable file maps to "-", so the file vanishing also changes the key and
         // forces a reload, and an IO error here never reaches the search.
@@ -278,14 +278,14 @@ public sealed partial class MainViewModel : ObservableObject
             try { return File.Exists(p) ? File.GetLastWriteTimeUtc(p).Ticks.ToString() : "-"; }
             catch { return "-"; }
         }
-        // The local file is stamped first, in the same order as AliasStore.From receives the
+        // The local file is stamped first, in the same order as SynonymMap.Load receives the
         // paths, so an edit to either one alone invalidates the cache.
         var key = Stamp(_paths.AliasesLocalCsv) + "|" + Stamp(_paths.AliasesCsv);
         if (key != _aliasStamp)
         {
-            // The stamp is stored only after the load returns, so if From throws, the next call
+            // The stamp is stored only after the load returns, so if Load throws, the next call
             // tries the load again.
-            _aliases = AliasStore.From(_paths.AliasesLocalCsv, _paths.AliasesCsv);
+            _aliases = SynonymMap.Load(_paths.AliasesLocalCsv, _paths.AliasesCsv);
             _aliasStamp = key;
         }
         return _aliases;

@@ -18,7 +18,8 @@ namespace Updater
 
         public string BaseDirectory() => _baseDirectory;
         public string AppDataDirectory() => _appDataDirectory;
-        public string DocumentsDirectory() => _documentsDirectory;
+        /// <summary>The folder the .ipa files are downloaded to and installed from.</summary>
+        public string AppsDir => _documentsDirectory;
 
         public AppPaths(string baseDirectory, string appDataDirectory, string documentsDirectory)
         {
@@ -62,6 +63,13 @@ namespace Updater
         /// </summary>
         public string GetExecutablePath() => Path.Combine(this.BaseDirectory(), StringTable.ExecutableFolderName(), Platform.IsMacOS() ? StringTable.MacExecutablePrefix() + Platform.ArchitectureSuffix() : StringTable.ExecutableSubfolder());
         public string GetExecutableEntryPath() => Path.Combine(this.GetExecutablePath(), Platform.IsMacOS() ? StringTable.MacEntryPrefix() + Platform.ArchitectureSuffix() : StringTable.ExecutableEntryName());
+        /// <summary>The popular apps list shipped with the program.</summary>
+        public string AppsListPath => Path.Combine(BaseDirectory(), "Files", "AppsList.txt");
+        /// <summary>The user's own search synonyms, read before the shared ones.</summary>
+        public string AliasesLocalCsv => Path.Combine(AppDataDirectory(), "aliases.csv");
+        public string AliasesCsv => Path.Combine(BaseDirectory(), "Files", "aliases.csv");
+        /// <summary>The tool log that was current when an update was declined.</summary>
+        public string ToolLogUploaded => GetLogPath();
         public string GetLogPath() => Path.Combine(this.AppDataDirectory(), StringTable.LogFileName());
         public string GetUserHomePath() => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), StringTable.UserHomeFolderName());
     }

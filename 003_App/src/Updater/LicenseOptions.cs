@@ -1,3 +1,5 @@
+using System.Text.Json;
+
 namespace Updater;
 
 /// <summary>
@@ -19,4 +21,12 @@ public sealed class LicenseOptions(string publicKey, string? serverUrl, string? 
 
     /// <summary>Number of free downloads; a negative value counts as none.</summary>
     public int GetFreeLimit() => Math.Max(0, FreeLimit);
+
+    /// <summary>
+    /// Reads the options file. Throws when it is missing, unreadable or has no public key: null
+    /// options would mean "unconfigured", which lets everything through.
+    /// </summary>
+    public static LicenseOptions Load(string path) =>
+        JsonSerializer.Deserialize<LicenseOptions>(File.ReadAllText(path), new JsonSerializerOptions { PropertyNameCaseInsensitive = true }) is { PublicKey.Length: > 0 } options
+            ? options : throw new InvalidDataException("No public key in " + path);
 }
