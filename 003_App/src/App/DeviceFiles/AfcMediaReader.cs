@@ -15,24 +15,6 @@ public sealed class AfcMediaReader : IPhoneMediaReader
     const int Chunk = 1 << 20;
 
     [DllImport(LibIm, CallingConvention = CallingConvention.Cdecl)]
-    private static extern int idevice_new(out IntPtr p, string udid);
-
-    [DllImport(LibIm, CallingConvention = CallingConvention.Cdecl)]
-    private static extern int idevice_free(IntPtr d);
-
-    [DllImport(LibIm, CallingConvention = CallingConvention.Cdecl)]
-    private static extern int lockdownd_client_new_with_handshake(IntPtr device, out IntPtr client, string label);
-
-    [DllImport(LibIm, CallingConvention = CallingConvention.Cdecl)]
-    private static extern int lockdownd_client_free(IntPtr c);
-
-    [DllImport(LibIm, CallingConvention = CallingConvention.Cdecl)]
-    private static extern int lockdownd_start_service(IntPtr c, string svc, out IntPtr desc);
-
-    [DllImport(LibIm, CallingConvention = CallingConvention.Cdecl)]
-    private static extern int lockdownd_service_descriptor_free(IntPtr d);
-
-    [DllImport(LibIm, CallingConvention = CallingConvention.Cdecl)]
     private static extern int afc_client_new(IntPtr device, IntPtr desc, out IntPtr client);
 
     [DllImport(LibIm, CallingConvention = CallingConvention.Cdecl)]
@@ -190,9 +172,9 @@ public sealed class AfcMediaReader : IPhoneMediaReader
         IntPtr device = IntPtr.Zero, lockdown = IntPtr.Zero, service = IntPtr.Zero, afc = IntPtr.Zero;
         try
         {
-            if (idevice_new(out device, udid) != 0) throw new InvalidOperationException("iPhone не отвечает: подключите его кабелем и разблокируйте.");
-            Check(lockdownd_client_new_with_handshake(device, out lockdown, "MyApp"));
-            Check(lockdownd_start_service(lockdown, "com.apple.afc", out service));
+            if (InstalledAppsClient.idevice_new(out device, udid) != 0) throw new InvalidOperationException("iPhone не отвечает: подключите его кабелем и разблокируйте.");
+            Check(InstalledAppsClient.lockdownd_client_new_with_handshake(device, out lockdown, "MyApp"));
+            Check(InstalledAppsClient.lockdownd_start_service(lockdown, "com.apple.afc", out service));
             if (afc_client_new(device, service, out afc) != 0) throw new InvalidOperationException("Не удалось открыть доступ к фото на iPhone. Переподключите телефон и повторите.");
             return work(afc);
         }
@@ -202,9 +184,9 @@ public sealed class AfcMediaReader : IPhoneMediaReader
             try
             {
                 if (afc != IntPtr.Zero) afc_client_free(afc);
-                if (service != IntPtr.Zero) lockdownd_service_descriptor_free(service);
-                if (lockdown != IntPtr.Zero) lockdownd_client_free(lockdown);
-                if (device != IntPtr.Zero) idevice_free(device);
+                if (service != IntPtr.Zero) InstalledAppsClient.lockdownd_service_descriptor_free(service);
+                if (lockdown != IntPtr.Zero) InstalledAppsClient.lockdownd_client_free(lockdown);
+                if (device != IntPtr.Zero) InstalledAppsClient.idevice_free(device);
             }
             catch { }
         }

@@ -14,22 +14,22 @@ public sealed class InstalledAppsClient : IReleaseCatalog
     private const string LibPl = "libplist-2.0";
 
     [DllImport(LibIm, CallingConvention = CallingConvention.Cdecl)]
-    private static extern int idevice_new(out IntPtr p, string udid);
+    internal static extern int idevice_new(out IntPtr p, string udid);
 
     [DllImport(LibIm, CallingConvention = CallingConvention.Cdecl)]
-    private static extern int idevice_free(IntPtr d);
+    internal static extern int idevice_free(IntPtr d);
 
     [DllImport(LibIm, CallingConvention = CallingConvention.Cdecl)]
-    private static extern int lockdownd_client_new_with_handshake(IntPtr device, out IntPtr client, string label);
+    internal static extern int lockdownd_client_new_with_handshake(IntPtr device, out IntPtr client, string label);
 
     [DllImport(LibIm, CallingConvention = CallingConvention.Cdecl)]
-    private static extern int lockdownd_client_free(IntPtr c);
+    internal static extern int lockdownd_client_free(IntPtr c);
 
     [DllImport(LibIm, CallingConvention = CallingConvention.Cdecl)]
-    private static extern int lockdownd_start_service(IntPtr c, string svc, out IntPtr desc);
+    internal static extern int lockdownd_start_service(IntPtr c, string svc, out IntPtr desc);
 
     [DllImport(LibIm, CallingConvention = CallingConvention.Cdecl)]
-    private static extern int lockdownd_service_descriptor_free(IntPtr d);
+    internal static extern int lockdownd_service_descriptor_free(IntPtr d);
 
     [DllImport(LibIm, CallingConvention = CallingConvention.Cdecl)]
     private static extern int sbservices_client_new(IntPtr device, IntPtr desc, out IntPtr client);
