@@ -569,6 +569,10 @@ public sealed partial class MainViewModel : ObservableObject
         }
 
         var cts = new System.Threading.CancellationTokenSource();
+        // An operation that loads the history on its way (a download from the phone) keeps its
+        // own token and busy state once the load ends.
+        var outerCts = _cts;
+        bool outerBusy = IsBusy;
         if (quiet)
         {
             // A new background load cancels any earlier background load. Foreground loads keep
@@ -656,10 +660,10 @@ public sealed partial class MainViewModel : ObservableObject
             }
             else
             {
-                IsBusy = false;
+                IsBusy = outerBusy;
                 ProgressText = "";
-                _cts?.Dispose();
-                _cts = null;
+                cts.Dispose();
+                _cts = outerCts;
             }
         }
     }

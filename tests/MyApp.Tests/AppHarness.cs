@@ -18,7 +18,7 @@ public sealed class AppHarness : IDisposable
     public TestPlatform Platform { get; } = new();
     public string StatePath { get; }
 
-    public AppHarness(string state, string? licenseServerUrl = null)
+    public AppHarness(string state, string? licenseServerUrl = null, int? freeLimit = null)
     {
         Paths = new AppPaths(Path.Combine(_dir, "base"), Path.Combine(_dir, "data"), Path.Combine(_dir, "Apps"));
         string tool = Paths.GetExecutableEntryPath();
@@ -28,6 +28,7 @@ public sealed class AppHarness : IDisposable
         File.WriteAllText(StatePath, state);
         var options = JsonNode.Parse(File.ReadAllText(Path.Combine(Root, "001_MyAppAppViewModels", Composition.LicenseFileName)))!;
         options["serverUrl"] = licenseServerUrl ?? "";
+        if (freeLimit is int limit) options["freeLimit"] = limit;
         File.WriteAllText(Path.Combine(Paths.BaseDirectory(), Composition.LicenseFileName), options.ToJsonString());
     }
 
