@@ -401,28 +401,7 @@ public sealed partial class MainViewModel : ObservableObject
             Log(cancelled ? "Операция отменена." : "Готово.");
             // A cancelled run shows no summary, only the log line.
             if (!cancelled && (done.Count > 0 || failed.Count > 0))
-            {
-                var sb = new StringBuilder();
-                if (done.Count > 0)
-                {
-                    sb.AppendLine("Установлено на iPhone:");
-                    foreach (var n in done) sb.AppendLine("  " + n);
-                }
-                if (failed.Count > 0)
-                {
-                    if (sb.Length > 0) sb.AppendLine();
-                    sb.AppendLine("Не удалось:");
-                    foreach (var n in failed) sb.AppendLine("  " + n);
-                }
-                DoneTitle = failed.Count == 0 ? $"Установлено: {done.Count}"
-                    : done.Count == 0 ? "Не удалось установить"
-                    : $"Установлено: {done.Count}, не удалось: {failed.Count}";
-                DoneText = sb.ToString().TrimEnd();
-                // Nothing is left to install from this summary, since the packages were installed
-                // or kept in Apps.
-                DoneCanInstall = false;
-                IsDoneOpen = true;
-            }
+                ShowInstallDone(done, failed);
         }
         catch (Exception ex) { Log("Ошибка: " + ex.Message); }
         finally
@@ -433,6 +412,31 @@ public sealed partial class MainViewModel : ObservableObject
             _cts = null;
             UpdateLicenseUi();
         }
+    }
+
+    /// <summary>The summary of an install run: what was installed on the iPhone and what failed.</summary>
+    private void ShowInstallDone(List<string> done, List<string> failed)
+    {
+        var sb = new StringBuilder();
+        if (done.Count > 0)
+        {
+            sb.AppendLine("Установлено на iPhone:");
+            foreach (var n in done) sb.AppendLine("  " + n);
+        }
+        if (failed.Count > 0)
+        {
+            if (sb.Length > 0) sb.AppendLine();
+            sb.AppendLine("Не удалось:");
+            foreach (var n in failed) sb.AppendLine("  " + n);
+        }
+        DoneTitle = failed.Count == 0 ? $"Установлено: {done.Count}"
+            : done.Count == 0 ? "Не удалось установить"
+            : $"Установлено: {done.Count}, не удалось: {failed.Count}";
+        DoneText = sb.ToString().TrimEnd();
+        // Nothing is left to install from this summary, since the packages were installed
+        // or kept in Apps.
+        DoneCanInstall = false;
+        IsDoneOpen = true;
     }
 
     /// <summary>Подключается к сервису: экран подписывается на уведомления трекера.</summary>

@@ -55,18 +55,18 @@ public sealed partial class MainViewModel
 
     private void ReloadFiles(HashSet<string> ticked)
     {
-        foreach (var f in FileRows) f.PropertyChanged -= FileRowChanged;
+        foreach (var f in FileRows) f.PropertyChanged -= InstallRowChanged;
         FileRows.Clear();
         foreach (var file in _install.ListIpaFiles(_installFolder is "" ? null : _installFolder))
         {
             var row = new FileRow(file) { IsSelected = ticked.Contains(file.FullName) };
-            row.PropertyChanged += FileRowChanged;
+            row.PropertyChanged += InstallRowChanged;
             FileRows.Add(row);
         }
         NotifyInstallState();
     }
 
-    private void FileRowChanged(object? s, PropertyChangedEventArgs e)
+    private void InstallRowChanged(object? s, PropertyChangedEventArgs e)
     {
         if (e.PropertyName == nameof(FileRow.IsSelected)) NotifyInstallState();
     }
@@ -86,13 +86,13 @@ public sealed partial class MainViewModel
         var devices = await _deviceService.GetDevicesAsync();
         foreach (var gone in DeviceRows.Where(r => devices.All(d => d.Udid != r.Device.Udid)).ToList())
         {
-            gone.PropertyChanged -= FileRowChanged;
+            gone.PropertyChanged -= InstallRowChanged;
             DeviceRows.Remove(gone);
         }
         foreach (var d in devices.Where(d => DeviceRows.All(r => r.Device.Udid != d.Udid)))
         {
             var row = new DeviceRow(d);
-            row.PropertyChanged += FileRowChanged;
+            row.PropertyChanged += InstallRowChanged;
             DeviceRows.Add(row);
         }
         NotifyInstallState();
@@ -130,13 +130,7 @@ public sealed partial class MainViewModel
             InstallHint = res.Failed.Count == 0 ? $"Установлено: {res.Succeeded.Count}." : $"Установлено: {res.Succeeded.Count}, не удалось: {res.Failed.Count}. Подробности в журнале.";
             foreach (var f in res.Failed) Log("Не установлено: " + f);
             if (res.Failed.Count == 0) { Log(InstallHint); ShowToast(InstallHint, 3); }
-            else
-            {
-                DoneTitle = res.Succeeded.Count == 0 ? "Не удалось установить" : $"Установлено: {res.Succeeded.Count}, не удалось: {res.Failed.Count}";
-                DoneText = string.Join(Environment.NewLine, res.Failed.Select(f => "  • " + f));
-                DoneCanInstall = false;
-                IsDoneOpen = true;
-            }
+            else ShowInstallDone(res.Succeeded, res.Failed);
         }
         catch (Exception ex) { Log("Ошибка: " + ex.Message); }
         finally
