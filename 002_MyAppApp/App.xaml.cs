@@ -4,7 +4,7 @@ using Updater;
 
 namespace MyApp.App;
 
-/// <summary>Starts the program: builds the view model, shows the window and signs out on exit when asked.</summary>
+/// <summary>Starts the program (simple mode with <c>--simple</c>): builds the view model, shows the window and signs out on exit when asked.</summary>
 public partial class App : Application
 {
     protected override async void OnStartup(StartupEventArgs e)
@@ -12,6 +12,7 @@ public partial class App : Application
         base.OnStartup(e);
         var vm = Composition.CreateMainViewModel(new WpfPlatformServices(), AppPaths.Create()!);
         vm.Confirm = (title, text) => MessageBox.Show(text, title, MessageBoxButton.YesNo) == MessageBoxResult.Yes;
+        vm.SimpleMode = e.Args.Contains("--simple");
         var window = new MainWindow { DataContext = vm };
         bool closed = false;
         window.Closing += async (_, args) =>

@@ -327,4 +327,21 @@ public sealed class JobTests(LicenseServerStub server) : IClassFixture<LicenseSe
         Assert.False(vm.IsDriverInstalling);
         Assert.Contains("Установка драйвера: ", _h!.Log(vm));
     }
+
+    [Fact]
+    public async Task SimpleMode_OneClick_AsksForTick_ThenForPhone()
+    {
+        // As App.OnStartup does with --simple: the mode is set before the program starts.
+        var vm = Start(State());
+        vm.SimpleMode = true;
+        await vm.InitializeAsync();
+        await vm.SimpleGoCommand.ExecuteAsync(null);
+        Assert.Equal("Клацни по нужному приложению в списке, поставь галочку.", vm.SimpleHint);
+        vm.Shown.Single(a => a.Name == "Notes").IsSelected = true;
+        Assert.Equal("Выбрано приложений: 1", vm.SimpleSelectedText);
+        // The device tools' names are hidden, so no phone is listed.
+        await vm.SimpleGoCommand.ExecuteAsync(null);
+        Assert.Equal("Не вижу айфон. Подключи его проводом, разблокируй и нажми на нём «Доверять».", vm.SimpleHint);
+        Assert.False(vm.IsInstallOpen);
+    }
 }
