@@ -60,15 +60,9 @@ public static class FileManifest
         {
             try
             {
-                using var archive = ZipFile.OpenRead(zipPath);
-                var entry = archive.GetEntry(StringTable.StringResource307());
-                // Entries above 2 MiB are skipped to bound memory when loading the XML.
-                if (entry == null || entry.Length > 2097152L) continue;
-                using var stream = entry.Open();
-                // DTDs are ignored and no resolver is set, so external entities are not fetched.
-                var settings = new XmlReaderSettings { DtdProcessing = DtdProcessing.Ignore, XmlResolver = null };
-                using var reader = XmlReader.Create(stream, settings);
-                foreach (var key in XDocument.Load(reader).Descendants(StringTable.StringResource308()).Where(IsKnownTag))
+                var document = LoadArchiveXml(zipPath, StringTable.StringResource307());
+                if (document == null) continue;
+                foreach (var key in document.Descendants(StringTable.StringResource308()).Where(IsKnownTag))
                 {
                     var next = key.ElementsAfterSelf().FirstOrDefault();
                     // The id is the element right after a known tag, kept only as a positive
@@ -80,6 +74,19 @@ public static class FileManifest
             catch { }
         }
         return ids;
+    }
+    /// <summary>One XML entry of an archive; null when it is missing or too large.</summary>
+    public static XDocument? LoadArchiveXml(string zipPath, string entryName)
+    {
+        using var archive = ZipFile.OpenRead(zipPath);
+        var entry = archive.GetEntry(entryName);
+        // Entries above 2 MiB are skipped to bound memory when loading the XML.
+        if (entry == null || entry.Length > 2097152L) return null;
+        using var stream = entry.Open();
+        // DTDs are ignored and no resolver is set, so external entities are not fetched.
+        var settings = new XmlReaderSettings { DtdProcessing = DtdProcessing.Ignore, XmlResolver = null };
+        using var reader = XmlReader.Create(stream, settings);
+        return XDocument.Load(reader);
     }
     private static bool IsKnownTag(XElement element)
     {

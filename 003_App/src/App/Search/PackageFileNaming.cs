@@ -1,7 +1,3 @@
-using System.IO.Compression;
-using System.Xml;
-using System.Xml.Linq;
-
 namespace App.Search;
 
 /// <summary>What an .ipa's iTunesMetadata.plist says of the app.</summary>
@@ -18,13 +14,7 @@ public static class PackageFileNaming
     {
         try
         {
-            using var archive = ZipFile.OpenRead(ipaPath);
-            var entry = archive.GetEntry("iTunesMetadata.plist");
-            if (entry == null || entry.Length > 2097152L) return null;
-            using var stream = entry.Open();
-            var settings = new XmlReaderSettings { DtdProcessing = DtdProcessing.Ignore, XmlResolver = null };
-            using var reader = XmlReader.Create(stream, settings);
-            var dict = XDocument.Load(reader).Root?.Element("dict");
+            var dict = FileManifest.LoadArchiveXml(ipaPath, "iTunesMetadata.plist")?.Root?.Element("dict");
             if (dict == null) return null;
             string Value(string key) => dict.Elements("key").FirstOrDefault(k => k.Value == key)?.ElementsAfterSelf().FirstOrDefault()?.Value ?? "";
             return new PackageFileInfo(Value("softwareVersionBundleId"), Value("bundleShortVersionString"), Value("itemName"));
