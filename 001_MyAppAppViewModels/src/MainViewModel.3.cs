@@ -207,6 +207,7 @@ public sealed partial class MainViewModel : ObservableObject
     {
         _ipaPresenceTimer?.Stop();
         _cts?.Cancel();
+        _mediaCts?.Cancel();
         _bgCts?.Cancel();
         DeleteRecentIfEnabled();
     }
@@ -498,8 +499,8 @@ public sealed partial class MainViewModel : ObservableObject
             // the source shown.
             if (apps != null && IsLoggedIn && AccountText == account && SourceIndex == 1)
             {
-                // склеиваем с тем, что уже есть
-                SetItems(HistoryFetcher.SortApps(CatalogReader.DistinctById(apps.Concat(_all.Select(x => x.App)))));
+                // склеиваем с тем, что уже есть; старые покупки отсекаются, как при обычной загрузке
+                SetItems(FilterRelevant(HistoryFetcher.SortApps(CatalogReader.DistinctById(apps.Concat(_all.Select(x => x.App))))));
                 StartRelevanceCheck();
             }
         }

@@ -48,16 +48,16 @@ public sealed partial class MainViewModel : ObservableObject
         }
 
         _mediaDevice = device;
-        // _cts is shared by all media and app operations; CancelMedia and CloseMediaAsync cancel
-        // whatever token is stored here at that moment.
-        _cts = new CancellationTokenSource();
+        // _mediaCts is shared by the media operations alone, so an app download running meanwhile
+        // keeps its _cts; CancelMedia and CloseMediaAsync cancel whatever token is stored here.
+        _mediaCts = new CancellationTokenSource();
         IsMediaWorking = true;
         MediaHint = "Читаем список фото и видео с iPhone… Телефон должен быть разблокирован.";
         try
         {
             var files = await PhoneMediaReader.ListAsync(device.Udid,
                 n => _ui.Post(_ => MediaHint = $"Читаем список с iPhone… просмотрено файлов: {n}", null),
-                _cts.Token);
+                _mediaCts.Token);
             // Newest first; files with the same date are ordered by name with ordinal comparison,
             // so the order is stable between runs.
             _mediaAll = files
@@ -93,8 +93,8 @@ public sealed partial class MainViewModel : ObservableObject
             IsMediaWorking = false;
             // The token is disposed and cleared in every outcome, so a later Cancel goes to a null
             // field and never to a disposed source.
-            _cts?.Dispose();
-            _cts = null;
+            _mediaCts?.Dispose();
+            _mediaCts = null;
         }
     }
 
@@ -149,7 +149,7 @@ public sealed partial class MainViewModel : ObservableObject
         // CanExecute allowed the command.
         if (chosen.Count == 0 || _mediaDevice is null || PhoneMediaReader is null) return;
 
-        _cts = new CancellationTokenSource();
+        _mediaCts = new CancellationTokenSource();
         IsMediaWorking = true;
         MediaCanOpenFolder = false;
         // Sums the byte sizes of all chosen files for the summary. For example, 3 files of 2 MiB
@@ -161,7 +161,7 @@ public sealed partial class MainViewModel : ObservableObject
             var copied = await PhoneMediaReader.ExportAsync(_mediaDevice.Udid, chosen, MediaFolder,
                 (i, n, name, bytes, size) => _ui.Post(_ =>
                     MediaHint = $"[{i}/{n}] {name}: {(size > 0 ? bytes * 100 / size : 100)}%", null),
-                _cts.Token);
+                _mediaCts.Token);
             // Kept so RevealMedia can point at the files from the last successful export.
             _mediaCopied = copied;
             MediaCanOpenFolder = copied.Count > 0;
@@ -183,24 +183,24 @@ public sealed partial class MainViewModel : ObservableObject
         finally
         {
             IsMediaWorking = false;
-            _cts?.Dispose();
-            _cts = null;
+            _mediaCts?.Dispose();
+            _mediaCts = null;
         }
     }
 
     [RelayCommand]
     private void CancelMedia()
     {
-        _cts?.Cancel();
+        _mediaCts?.Cancel();
     }
 
     [RelayCommand]
     private async Task OpenMediaFileAsync(MediaRow? row)
     {
         // Guards against reuse while another media operation is running, because starting one
-        // would overwrite the shared _cts.
+        // would overwrite the shared _mediaCts.
         if (row is null || _mediaDevice is null || PhoneMediaReader is null || IsMediaWorking) return;
-        _cts = new CancellationTokenSource();
+        _mediaCts = new CancellationTokenSource();
         IsMediaWorking = true;
         // Preview shows progress in the hint and then puts back the previous text.
         string keep = MediaHint;
@@ -212,7 +212,7 @@ public sealed partial class MainViewModel : ObservableObject
             var copied = await PhoneMediaReader.ExportAsync(_mediaDevice.Udid,
                 new[] { row.File }, temp,
                 (i, n, name, bytes, size) => _ui.Post(_ => MediaHint = $"{name}: {(size > 0 ? bytes * 100 / size : 100)}%", null),
-                _cts.Token);
+                _mediaCts.Token);
             if (copied.Count > 0) FileLauncher.Open(copied[0]);
             MediaHint = keep;
         }
@@ -228,8 +228,8 @@ public sealed partial class MainViewModel : ObservableObject
         finally
         {
             IsMediaWorking = false;
-            _cts?.Dispose();
-            _cts = null;
+            _mediaCts?.Dispose();
+            _mediaCts = null;
         }
     }
 
@@ -245,7 +245,7 @@ public sealed partial class MainViewModel : ObservableObject
     {
         // Closing stops both the current operation and thumbnail loading before it returns to the
         // install window.
-        _cts?.Cancel();
+        _mediaCts?.Cancel();
         _thumbCts?.Cancel();
         IsMediaBigOpen = false;
         IsMediaOpen = false;

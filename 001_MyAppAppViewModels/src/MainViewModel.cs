@@ -67,7 +67,7 @@ public sealed partial class MainViewModel : ObservableObject
     private readonly SynchronizationContext _ui;
     private readonly IPlatformServices _platform;
 
-    private CancellationTokenSource? _cts;
+    private CancellationTokenSource? _cts, _mediaCts;
 
     [ObservableProperty, NotifyPropertyChangedFor(nameof(IsLoggedOut))]
     private bool _isLoggedIn;

@@ -133,17 +133,24 @@ public sealed class JobTests(LicenseServerStub server) : IClassFixture<LicenseSe
     {
         var vm = await Started();
         Assert.Equal(["Notes", "СБОЛ"], Names(vm));
+        // Back on the tab once the relevance check has loaded the whole history: the background
+        // merge keeps the old purchase hidden.
+        await Until(() => !vm.CanShowFullHistory);
+        vm.ShowPopularCommand.Execute(null);
+        vm.ShowMineCommand.Execute(null);
+        Assert.Equal(["Notes", "СБОЛ"], Names(vm));
         await vm.ShowFullHistoryCommand.ExecuteAsync(null);
         Assert.Equal(["Notes", "СБОЛ", "Old"], Names(vm));
         Assert.Contains("Загрузка истории покупок с 2008 года", _h!.Log(vm));
 
-        // Every year now fails in the store: the next start shows the history saved on disk.
+        // Every year now fails in the store: the next start shows the history saved on disk, and
+        // the merge after the failed refresh keeps it, the old purchase hidden again.
         File.WriteAllText(_h.StatePath, State(failingYears: Enumerable.Range(2008, Y - 2007)));
         var again = Restart();
         await again.InitializeAsync();
         Assert.Equal(["Notes", "СБОЛ", "Old"], Names(again));
         await Until(() => _h.Log(again).Contains("Не удалось получить историю покупок."));
-        Assert.Equal(["Notes", "СБОЛ", "Old"], Names(again));
+        await Until(() => Names(again).SequenceEqual(["Notes", "СБОЛ"]));
     }
 
     [Fact]
