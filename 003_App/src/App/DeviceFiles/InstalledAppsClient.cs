@@ -52,6 +52,9 @@ public sealed class InstalledAppsClient : IReleaseCatalog
     [DllImport(LibPl, CallingConvention = CallingConvention.Cdecl)]
     private static extern void plist_free(IntPtr plist);
 
+    [DllImport(LibPl, CallingConvention = CallingConvention.Cdecl)]
+    private static extern void plist_to_xml_free(IntPtr xml);
+
     readonly string? _dir;
 
     public InstalledAppsClient(string? dir = null) { _dir = dir; NativeLibraries.SetLibraryDirectory(dir); }
@@ -97,8 +100,10 @@ public sealed class InstalledAppsClient : IReleaseCatalog
 
             plist_to_xml(stateNode, out IntPtr xmlPtr, out uint xmlLen);
             // xmlLen bounds the read, so the XML text need not be null-terminated; the buffer from
-            // plist_to_xml is never released here.
-            var apps = AppListParser.Parse(Marshal.PtrToStringUTF8(xmlPtr, (int)xmlLen) ?? StringTable.DefaultText());
+            // plist_to_xml is released once copied.
+            string iconState = Marshal.PtrToStringUTF8(xmlPtr, (int)xmlLen) ?? StringTable.DefaultText();
+            plist_to_xml_free(xmlPtr);
+            var apps = AppListParser.Parse(iconState);
 
             var container = ParseMetadata(udid);
             // Metadata is matched case-insensitively by bundle id; apps the helper tool did not
@@ -168,12 +173,14 @@ public sealed class InstalledAppsClient : IReleaseCatalog
 
             using var proc = System.Diagnostics.Process.Start(psi);
             if (proc is null) return map;
-            // Standard output is read to the end before waiting, so a full pipe cannot stall the
-            // child while the wait runs.
-            string output = proc.StandardOutput.ReadToEnd();
+            // Both pipes are read in the background while the wait runs, so a full pipe cannot
+            // stall the child and a tool that never closes its output still meets the timeout.
+            var outputRead = proc.StandardOutput.ReadToEndAsync();
+            _ = proc.StandardError.ReadToEndAsync();
 
             // A tool still running after 30 seconds is killed and its output ignored.
             if (!proc.WaitForExit(30_000)) { try { proc.Kill(); } catch { } return map; }
+            string output = outputRead.GetAwaiter().GetResult();
 
             var doc = System.Xml.Linq.XDocument.Parse(output, System.Xml.Linq.LoadOptions.None);
             foreach (var entry in doc.Descendants(StringTable.StringEntry571()))
@@ -249,7 +256,9 @@ public sealed class InstalledAppsClient : IReleaseCatalog
                     if (nd == IntPtr.Zero) return (StringTable.DefaultText(), StringTable.DefaultText());
 
                     plist_to_xml(nd, out IntPtr oo, out uint l2);
-                    doc = System.Xml.Linq.XDocument.Parse(Marshal.PtrToStringUTF8(oo, (int)l2) ?? StringTable.DefaultText());
+                    string xml = Marshal.PtrToStringUTF8(oo, (int)l2) ?? StringTable.DefaultText();
+                    plist_to_xml_free(oo);
+                    doc = System.Xml.Linq.XDocument.Parse(xml);
                 }
                 finally
                 {
