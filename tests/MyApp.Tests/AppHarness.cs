@@ -26,7 +26,7 @@ public sealed class AppHarness : IDisposable
         File.Copy(Path.Combine(Root, "stubs", "ipatool"), tool);
         StatePath = Path.Combine(Path.GetDirectoryName(tool)!, "state.json");
         File.WriteAllText(StatePath, state);
-        var options = JsonNode.Parse(File.ReadAllText(Path.Combine(Root, "001_MyAppAppViewModels", Composition.LicenseFileName)))!;
+        var options = JsonNode.Parse(File.ReadAllText(Path.Combine(Root, "MyApp.App.ViewModels", Composition.LicenseFileName)))!;
         options["serverUrl"] = licenseServerUrl ?? "";
         if (freeLimit is int limit) options["freeLimit"] = limit;
         File.WriteAllText(Path.Combine(Paths.BaseDirectory(), Composition.LicenseFileName), options.ToJsonString());
