@@ -481,9 +481,9 @@ public sealed partial class MainViewModel : ObservableObject
             var status = await _service.Client.GetAsync(_service.Platform);
             if (status is null) return;
             // A status without a banner clears any earlier server notice.
-            _serverNotice = status.GetLicenseInfo().HasBanner ? status.GetLicenseInfo().Text : "";
+            _serverNotice = status.GetPolicy().HasBanner ? status.GetPolicy().Text : "";
             UpdateNotice();
-            if (status.Product is { } tool && _service.Updater.NeedsUpdate(tool))
+            if (status.Tool is { } tool && _service.Updater.NeedsUpdate(tool))
             {
                 await OfferToolUpdateAsync(tool);
             }

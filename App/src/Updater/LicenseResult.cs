@@ -7,37 +7,37 @@ namespace Updater
 {
 	public sealed class LicenseResult : IEquatable<LicenseResult>
 	{
-		private UpdatePolicy licenseInfo;
+		private UpdatePolicy policy;
 
-		private readonly PackageInfo product;
+		private readonly PackageInfo tool;
 
-		public LicenseResult(UpdatePolicy policy, PackageInfo Tool)
+		public LicenseResult(UpdatePolicy policy, PackageInfo tool)
 		{
-			licenseInfo = policy;
-			product = Tool;
+			this.policy = policy;
+			this.tool = tool;
 		}
 
 		private Type EqualityContract => typeof(LicenseResult);
 
-		public UpdatePolicy GetLicenseInfo()
+		public UpdatePolicy GetPolicy()
 		{
-			return licenseInfo;
+			return policy;
 		}
 
-		public void SetLicenseInfo(UpdatePolicy policy)
+		public void SetPolicy(UpdatePolicy policy)
 		{
-			licenseInfo = policy;
+			this.policy = policy;
 		}
 
-		public PackageInfo Product
+		public PackageInfo Tool
 		{
 			get
 			{
-				return product;
+				return tool;
 			}
 			init
 			{
-				product = value;
+				tool = value;
 			}
 		}
 
@@ -62,9 +62,9 @@ namespace Updater
 			// overflow the stack.
 			RuntimeHelpers.EnsureSufficientExecutionStack();
 			builder.Append(StringTable.P());
-			builder.Append(GetLicenseInfo());
+			builder.Append(GetPolicy());
 			builder.Append(StringTable.p());
-			builder.Append(Product);
+			builder.Append(Tool);
 			return true;
 		}
 
@@ -84,7 +84,7 @@ namespace Updater
 		{
 			// Combines the type and both fields with the same multiplier, so two results that are
 			// equal under Equals always hash alike.
-			return (EqualityComparer<Type>.Default.GetHashCode(EqualityContract) * -1521134295 + EqualityComparer<UpdatePolicy>.Default.GetHashCode(licenseInfo)) * -1521134295 + EqualityComparer<PackageInfo>.Default.GetHashCode(product);
+			return (EqualityComparer<Type>.Default.GetHashCode(EqualityContract) * -1521134295 + EqualityComparer<UpdatePolicy>.Default.GetHashCode(policy)) * -1521134295 + EqualityComparer<PackageInfo>.Default.GetHashCode(tool);
 		}
 
 		public override bool Equals(object? obj)
@@ -96,7 +96,7 @@ namespace Updater
 		{
 			// Equal only when the type matches and both the policy and the package compare equal
 			// by their default comparers; reference identity short-circuits.
-			return (object)this == other || ((object)other != null && EqualityContract == other.EqualityContract && EqualityComparer<UpdatePolicy>.Default.Equals(licenseInfo, other.licenseInfo) && EqualityComparer<PackageInfo>.Default.Equals(product, other.product));
+			return (object)this == other || ((object)other != null && EqualityContract == other.EqualityContract && EqualityComparer<UpdatePolicy>.Default.Equals(policy, other.policy) && EqualityComparer<PackageInfo>.Default.Equals(tool, other.tool));
 		}
 
 		public LicenseResult Clone()
@@ -109,14 +109,14 @@ namespace Updater
 		/// </summary>
 		private LicenseResult(LicenseResult original)
 		{
-			licenseInfo = original.licenseInfo;
-			product = original.product;
+			policy = original.policy;
+			tool = original.tool;
 		}
 
-		public void Deconstruct(out UpdatePolicy policy, out PackageInfo Tool)
+		public void Deconstruct(out UpdatePolicy policy, out PackageInfo tool)
 		{
-			policy = GetLicenseInfo();
-			Tool = Product;
+			policy = GetPolicy();
+			tool = Tool;
 		}
 	}
 }

@@ -35,11 +35,10 @@ namespace App.Search
 			{
 				return null;
 			}
-			string baseUrl = trimmed;
 			int suffixLength = StringTable.StringEntry665().Length;
 			// Swaps the trailing suffix for another path, stripping the length of a second table
 			// entry from the trimmed URL.
-			return baseUrl.Substring(0, baseUrl.Length - suffixLength) + StringTable.StringEntry666();
+			return trimmed.Substring(0, trimmed.Length - suffixLength) + StringTable.StringEntry666();
 		}
 
 		private async Task<JsonElement?> PostAsync(Dictionary<string, string> formData, CancellationToken token)
@@ -72,7 +71,7 @@ namespace App.Search
 			}
 		}
 
-		public async Task<LicenseResult?> GetAsync(string licenseKey, CancellationToken token = default(CancellationToken))
+		public async Task<LicenseResult?> GetAsync(string platform, CancellationToken token = default(CancellationToken))
 		{
 			// Any variable value other than the one matched entry selects the other environment,
 			// including when the variable is unset.
@@ -80,14 +79,14 @@ namespace App.Search
 			JsonElement? response = await PostAsync(new Dictionary<string, string>
 			{
 				[StringTable.bd()] = StringTable.StringResource898(),
-				[StringTable.q()] = licenseKey,
+				[StringTable.q()] = platform,
 				[StringTable.StringResource899()] = environment
 			}, token).ConfigureAwait(continueOnCapturedContext: false);
 			if (!response.HasValue)
 			{
 				return null;
 			}
-			return ParseLicense(response.Value, licenseKey);
+			return ParseStatus(response.Value, platform);
 		}
 
 		/// <summary>
@@ -102,7 +101,7 @@ namespace App.Search
 			}, token).ConfigureAwait(continueOnCapturedContext: false);
 		}
 
-		public static LicenseResult? ParseLicense(JsonElement root, string? licenseKey = null)
+		public static LicenseResult? ParseStatus(JsonElement root, string? platform = null)
 		{
 			if (root.ValueKind != JsonValueKind.Object)
 			{
@@ -112,25 +111,25 @@ namespace App.Search
 			if (root.TryGetProperty(StringTable.StringEntry667(), out JsonElement policyElement) && policyElement.ValueKind == JsonValueKind.Object)
 			{
 				JsonElement mandatoryElement;
-				bool flag = policyElement.TryGetProperty(StringTable.StringEntry668(), out mandatoryElement) && mandatoryElement.ValueKind == JsonValueKind.True;
+				bool mandatory = policyElement.TryGetProperty(StringTable.StringEntry668(), out mandatoryElement) && mandatoryElement.ValueKind == JsonValueKind.True;
 				JsonElement notesElement;
-				string text = ((!policyElement.TryGetProperty(StringTable.StringEntry669(), out notesElement) || notesElement.ValueKind != JsonValueKind.String) ? StringTable.J() : (notesElement.GetString() ?? StringTable.J()));
+				string notes = ((!policyElement.TryGetProperty(StringTable.StringEntry669(), out notesElement) || notesElement.ValueKind != JsonValueKind.String) ? StringTable.J() : (notesElement.GetString() ?? StringTable.J()));
 				// Mandatory counts only when the notes are non-empty after trimming;
 				// whitespace-only notes give a non-mandatory policy.
-				policy = new UpdatePolicy(flag && text.Trim().Length > 0, text.Trim());
+				policy = new UpdatePolicy(mandatory && notes.Trim().Length > 0, notes.Trim());
 			}
-			PackageInfo? product = null;
-			if (root.TryGetProperty(StringTable.Q(), out JsonElement productElement))
+			PackageInfo? tool = null;
+			if (root.TryGetProperty(StringTable.Q(), out JsonElement toolElement))
 			{
-				product = PackageInfo.FromJson(productElement);
+				tool = PackageInfo.FromJson(toolElement);
 			}
 			// A package with an empty Platform takes the requested platform on a copy, so the parsed
 			// element's object is left unchanged.
-			if (product != null && product.Platform.Length == 0 && !string.IsNullOrEmpty(licenseKey))
+			if (tool != null && tool.Platform.Length == 0 && !string.IsNullOrEmpty(platform))
 			{
-				product = product with { Platform = licenseKey };
+				tool = tool with { Platform = platform };
 			}
-			return new LicenseResult(policy, product);
+			return new LicenseResult(policy, tool);
 		}
 	}
 }
