@@ -261,7 +261,7 @@ public sealed partial class MainViewModel : ObservableObject
             if (dev is null) { Log("Подключите iPhone и отметьте его в окне «На устройство»."); SetItems(new()); return; }
             try
             {
-                List<AppEntry> raw = await PhoneAppsReader.ListReleases(dev.Udid, false, default);
+                List<AppEntry> raw = await PhoneAppsReader.ListAppsAsync(dev.Udid, false, default);
                 // Phone apps are sorted offloaded first, then by name ignoring case.
                 items = raw.OrderByDescending(a => a.IsOffloaded).ThenBy(a => a.Name, StringComparer.CurrentCultureIgnoreCase)
                     .Select(a => new CatalogApp(a.Name, a.BundleId, "", a.AppleId, a.AppStoreId)).ToList();
@@ -509,7 +509,7 @@ public sealed partial class MainViewModel : ObservableObject
     {
         // Nothing is done when the setting is off or no recent downloads were recorded.
         if (!DeleteRecentOnExit || _recent.Count == 0) return;
-        List<string> deleted = _recent.DeleteStaleFiles(_paths.AppsDir, (DateTime?)null);
+        List<string> deleted = _recent.DeleteRecentFiles(_paths.AppsDir, null);
         if (deleted.Count > 0) Log($"Удалено недавно скачанных файлов: {deleted.Count}");
     }
 }

@@ -225,7 +225,7 @@ public sealed partial class MainViewModel
         if (missing.Count == 0 || key == _phoneIconsKey) return;
         _phoneIconsKey = key;
         if (!_phoneIcons.TryGetValue(udid, out var apps))
-            _phoneIcons[udid] = apps = await PhoneAppsReader.ListReleases(udid, true);
+            _phoneIcons[udid] = apps = await PhoneAppsReader.ListAppsAsync(udid, true);
         foreach (var item in missing)
         {
             var app = apps.FirstOrDefault(p => p.AppStoreId == item.Id) ?? apps.FirstOrDefault(p => p.BundleId == item.Id)

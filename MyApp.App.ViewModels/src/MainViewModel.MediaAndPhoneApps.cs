@@ -297,7 +297,7 @@ public sealed partial class MainViewModel : ObservableObject
         PhoneAppsHint = "Читаем список приложений с iPhone…";
         try
         {
-            var apps = await PhoneAppsReader.ListReleases(device.Udid, true);
+            var apps = await PhoneAppsReader.ListAppsAsync(device.Udid, true);
             // Offloaded apps come first, then the rest by name, ignoring case in the current
             // culture.
             foreach (var a in apps.OrderByDescending(a => a.IsOffloaded).ThenBy(a => a.Name, StringComparer.CurrentCultureIgnoreCase))

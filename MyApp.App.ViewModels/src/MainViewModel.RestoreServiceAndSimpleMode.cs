@@ -232,7 +232,7 @@ public sealed partial class MainViewModel : ObservableObject
             {
                 // A read failure is shown in the dialog itself as well as logged, because the
                 // dialog stays open.
-                phoneApps = await PhoneAppsReader.ListReleases(device.Udid, false);
+                phoneApps = await PhoneAppsReader.ListAppsAsync(device.Udid, false);
             }
             catch (Exception ex)
             {

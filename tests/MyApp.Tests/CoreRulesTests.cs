@@ -100,7 +100,7 @@ public sealed class CoreRulesTests : IDisposable
         var rd = new RecentDownloads();
         rd.AddUnique([recent, .. kept]);
 
-        Assert.Equal(["new" + end], rd.DeleteStaleFiles(root));
+        Assert.Equal(["new" + end], rd.DeleteRecentFiles(root));
         Assert.False(File.Exists(recent));
         Assert.All(kept.Append(untracked), f => Assert.True(File.Exists(f), f));
     }
@@ -108,7 +108,7 @@ public sealed class CoreRulesTests : IDisposable
     private sealed class Packages : IPackageService
     {
         public readonly List<string> Asked = [];
-        public Task<CommandResult> Upgrade(string appId, string? versionId, Action<string> onLine, CancellationToken ct)
+        public Task<CommandResult> DownloadVersionAsync(string appId, string? versionId, Action<string> onLine, CancellationToken ct)
         {
             Asked.Add(appId);
             return Task.FromResult(new CommandResult(0, "", false));

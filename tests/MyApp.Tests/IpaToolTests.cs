@@ -70,7 +70,7 @@ public sealed class IpaToolTests : IDisposable
     }
 
     [Fact]
-    public async Task Download_ById_WritesIpa_AndUpgradeFillsStaging()
+    public async Task Download_ById_WritesIpa_AndVersionDownloadFillsStaging()
     {
         await SignInAsync();
         string path = Path.Combine(_dir, "notes.ipa");
@@ -80,7 +80,7 @@ public sealed class IpaToolTests : IDisposable
         Assert.Equal(new PackageFileInfo("com.example.notes", "2.0", "Notes"), PackageFileNaming.TryRead(path));
         Assert.Contains(lines, l => ProgressParser.TryParseProgress(l, out double p, out _) && p == 100);
         Assert.False((await _tool.DownloadAppAsync("999", path, null, default)).Ok);
-        Assert.True((await _tool.Upgrade("100", "1", _ => { }, default)).IsSuccess());
+        Assert.True((await _tool.DownloadVersionAsync("100", "1", _ => { }, default)).IsSuccess());
         Assert.Equal("1.0", PackageFileNaming.TryRead(Directory.GetFiles(Path.Combine(_dir, "staging")).Single())?.Version);
     }
 }

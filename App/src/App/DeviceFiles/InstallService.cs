@@ -27,7 +27,7 @@ public sealed class InstallService(IDeviceClient devices, string appsDir)
             {
                 if (ct.IsCancellationRequested) return result with { Cancelled = true };
                 onItem?.Invoke(++i, n, file.Name);
-                CommandResult r = await devices.ExecuteAsync(device, file.FullName, log, ct);
+                CommandResult r = await devices.InstallAppAsync(device, file.FullName, log, ct);
                 if (r.IsCancelled()) return result with { Cancelled = true };
                 if (r.IsSuccess())
                 {

@@ -59,7 +59,7 @@ public sealed class InstalledAppsClient : IReleaseCatalog
 
     public InstalledAppsClient(string? dir = null) { _dir = dir; NativeLibraries.SetLibraryDirectory(dir); }
 
-    public Task<List<AppEntry>> ListReleases(string udid, bool includeIcons = false, CancellationToken ct = default)
+    public Task<List<AppEntry>> ListAppsAsync(string udid, bool includeIcons = false, CancellationToken ct = default)
         => Task.Run(() => FetchApps(udid, includeIcons), ct);
 
     static byte[]? FetchIcon(IntPtr client, string bundleId)

@@ -8,13 +8,13 @@ public sealed class BatchDownloader
     private readonly IPackageService _packages;
     private readonly LicenseCache _license;
     private readonly string _stagingRoot;
-    private readonly string _extractedRoot;
-    public BatchDownloader(IPackageService packages, LicenseCache license, string stagingRoot, string extractedRoot)
+    private readonly string _appsRoot;
+    public BatchDownloader(IPackageService packages, LicenseCache license, string stagingRoot, string appsRoot)
     {
-        _packages = packages; _license = license; _stagingRoot = stagingRoot; _extractedRoot = extractedRoot;
+        _packages = packages; _license = license; _stagingRoot = stagingRoot; _appsRoot = appsRoot;
     }
     /// <summary>
-    /// Wraps each app as an entry with no tag or label, so the entry overload handles all batches.
+    /// Wraps each app as an entry with no version id or version name, so the entry overload handles all batches.
     /// </summary>
     public Task<DownloadResult> DownloadAsync(IReadOnlyList<CatalogApp> apps, Action<string>? log = null, Action<int, int, string>? progress = null, CancellationToken ct = default) =>
         DownloadAsync(apps.Select(a => new CatalogEntry(a, null, null)).ToList(), log, progress, ct);
@@ -24,11 +24,11 @@ public sealed class BatchDownloader
     /// </summary>
     public async Task<DownloadResult> DownloadAsync(IReadOnlyList<CatalogEntry> apps, Action<string>? log = null, Action<int, int, string>? progress = null, CancellationToken ct = default)
     {
-        var extracted = new List<string>();
+        var downloaded = new List<string>();
         var failed = new List<DownloadFailure>();
         string? abort = null; bool cancelled = false;
         Directory.CreateDirectory(_stagingRoot);
-        Directory.CreateDirectory(_extractedRoot);
+        Directory.CreateDirectory(_appsRoot);
         for (int i = 0; i < apps.Count; i++)
         {
             var entry = apps[i];
@@ -55,14 +55,14 @@ public sealed class BatchDownloader
                 }
             }
             progress?.Invoke(i + 1, apps.Count, entry.DisplayName);
-            log?.Invoke(entry.Tag != null
-                ? $"{StringTable.StringResource734()}{i + 1}{StringTable.StringResource102()}{apps.Count}{StringTable.StringResource735()}{entry.App.Name}{StringTable.StringResource736()}{entry.Label ?? entry.Tag}"
+            log?.Invoke(entry.VersionId != null
+                ? $"{StringTable.StringResource734()}{i + 1}{StringTable.StringResource102()}{apps.Count}{StringTable.StringResource735()}{entry.App.Name}{StringTable.StringResource736()}{entry.VersionName ?? entry.VersionId}"
                 : $"{StringTable.StringResource734()}{i + 1}{StringTable.StringResource102()}{apps.Count}{StringTable.StringResource735()}{entry.App.Name}{StringTable.StringResource737()}{entry.App.Id}{StringTable.StringResource738()}");
-            // Clears leftovers in staging first, so the files found after the upgrade can only
+            // Clears leftovers in staging first, so the files found after the download can only
             // belong to this app.
             foreach (var f in Directory.GetFiles(_stagingRoot, StringTable.StringResource306())) TryDeleteStagingFile(f);
             var lines = new List<string>();
-            var result = await _packages.Upgrade(entry.App.Id, entry.Tag, line => { lines.Add(line); log?.Invoke(line); }, ct);
+            var result = await _packages.DownloadVersionAsync(entry.App.Id, entry.VersionId, line => { lines.Add(line); log?.Invoke(line); }, ct);
             // Cancellation inside the package tool ends the batch rather than counting as a
             // failure.
             if (result.IsCancelled()) { cancelled = true; break; }
@@ -78,9 +78,9 @@ public sealed class BatchDownloader
             }
             foreach (var file in files)
             {
-                string moved = MoveToExtracted(file, entry.App.Name, log);
-                extracted.Add(moved);
-                FileManifest.RecordDownload(_extractedRoot, entry.App.Id, moved);
+                string moved = MoveToAppsFolder(file, entry.App.Name, log);
+                downloaded.Add(moved);
+                FileManifest.RecordDownload(_appsRoot, entry.App.Id, moved);
                 _license.AppendLogEntry(Path.GetFileName(moved));
             }
             // Licence state is read before usage is recorded, so the remote counter follows the
@@ -90,15 +90,15 @@ public sealed class BatchDownloader
             if (licensed)
                 await _license.IncrementCounterAsync(ct);
         }
-        return new DownloadResult(extracted, failed, cancelled, abort);
+        return new DownloadResult(downloaded, failed, cancelled, abort);
     }
-    private string MoveToExtracted(string file, string appName, Action<string>? log)
+    private string MoveToAppsFolder(string file, string appName, Action<string>? log)
     {
         // Falls back to the staged file name when the package name cannot be read; an existing
         // file with the same name is overwritten.
-        string dest = Path.Combine(_extractedRoot, Path.GetFileName(file));
+        string dest = Path.Combine(_appsRoot, Path.GetFileName(file));
         var info = PackageFileNaming.TryRead(file);
-        if (info != null) dest = Path.Combine(_extractedRoot, PackageFileNaming.BuildFileName(info, appName));
+        if (info != null) dest = Path.Combine(_appsRoot, PackageFileNaming.BuildFileName(info, appName));
         File.Move(file, dest, true);
         log?.Invoke(StringTable.StringResource302() + Path.GetFileName(dest));
         if (info != null && log != null) log(StringTable.StringResource303() + info.GetDescription());

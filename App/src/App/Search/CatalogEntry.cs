@@ -3,16 +3,16 @@ using MyApp.Core.Catalog;
 namespace App.Search;
 
 /// <summary>
-/// One app from a catalog with an optional tag and label. The label, when set,
+/// One app from a catalog with an optional version id and version name. The version name, when set,
 /// is appended to the app name for display.
 /// </summary>
 public sealed record CatalogEntry(
     CatalogApp App,
-    string? Tag = null,
-    string? Label = null)
+    string? VersionId = null,
+    string? VersionName = null)
 {
     /// <summary>
-    /// A blank or whitespace label counts as absent, so no trailing " - " appears.
+    /// A blank or whitespace version name counts as absent, so no trailing " - " appears.
     /// </summary>
-    public string DisplayName => !string.IsNullOrWhiteSpace(Label) ? App.Name + " - " + Label : App.Name;
+    public string DisplayName => !string.IsNullOrWhiteSpace(VersionName) ? App.Name + " - " + VersionName : App.Name;
 }

@@ -9,7 +9,7 @@ using Updater;
 
 namespace App.Search;
 /// <summary>
-/// Udid holds the device identifier; ExecuteAsync passes it to the tool, so it must stay the raw
+/// Udid holds the device identifier; InstallAppAsync passes it to the tool, so it must stay the raw
 /// id.
 /// </summary>
 public sealed record DeviceEntry(string Udid, string Name, string ProductType, string Model, string OsVersion) {
@@ -24,7 +24,7 @@ public sealed record DeviceEntry(string Udid, string Name, string ProductType, s
 
 public interface IDeviceClient {
     System.Threading.Tasks.Task<List<DeviceEntry>> GetDevicesAsync(System.Threading.CancellationToken cancellationToken = default);
-    System.Threading.Tasks.Task<CommandResult> ExecuteAsync(DeviceEntry device, string argument, System.Action<string> onLine = null, System.Threading.CancellationToken cancellationToken = default);
+    System.Threading.Tasks.Task<CommandResult> InstallAppAsync(DeviceEntry device, string ipaPath, System.Action<string> onLine = null, System.Threading.CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Implementations that don't define IsSupported report true.

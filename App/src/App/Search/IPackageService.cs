@@ -8,5 +8,5 @@ namespace App.Search;
 /// </summary>
 public interface IPackageService
 {
-    Task<CommandResult> Upgrade(string appId, string? versionId, Action<string> onLine, CancellationToken ct);
+    Task<CommandResult> DownloadVersionAsync(string appId, string? versionId, Action<string> onLine, CancellationToken ct);
 }

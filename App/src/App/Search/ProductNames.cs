@@ -16,5 +16,5 @@ public static class ProductNames
         ["iPhone17,1"] = "iPhone 16 Pro", ["iPhone17,2"] = "iPhone 16 Pro Max", ["iPhone17,3"] = "iPhone 16", ["iPhone17,4"] = "iPhone 16 Plus",
     };
 
-    public static string Normalize(string productType) => Names.TryGetValue(productType, out var name) ? name : productType;
+    public static string GetModelName(string productType) => Names.TryGetValue(productType, out var name) ? name : productType;
 }

@@ -18,7 +18,7 @@ public sealed class RecentDownloads
                 _files.Add(path);
         }
     }
-    public List<string> DeleteStaleFiles(string folder, DateTime? now = null)
+    public List<string> DeleteRecentFiles(string folder, DateTime? now = null)
     {
         var deleted = new List<string>();
         DateTime cutoff = (now ?? DateTime.Now) - MaxAge;

@@ -59,18 +59,18 @@ public sealed class DeviceClient : IDeviceClient {
 
             // Argument order maps id to Udid, name to Name, product type to ProductType, its normalized
             // name to Model and version to OsVersion.
-            devices.Add(new DeviceEntry(id, name, productType, ProductNames.Normalize(productType), version));
+            devices.Add(new DeviceEntry(id, name, productType, ProductNames.GetModelName(productType), version));
         }
         return devices;
     }
 
-    public async Task<CommandResult> ExecuteAsync(DeviceEntry device, string argument, Action<string> onLine = null, CancellationToken cancellationToken = default) {
-        CommandResult result = await this.jobRunner.RunScript(this.ResolveTool(StringTable.StringResource836()), [StringTable.StringResource855(), device.Udid, StringTable.StringResource748(), argument], onLine, cancellationToken);
+    public async Task<CommandResult> InstallAppAsync(DeviceEntry device, string ipaPath, Action<string> onLine = null, CancellationToken cancellationToken = default) {
+        CommandResult result = await this.jobRunner.RunScript(this.ResolveTool(StringTable.StringResource836()), [StringTable.StringResource855(), device.Udid, StringTable.StringResource748(), ipaPath], onLine, cancellationToken);
         // The retry with the alternate option runs only after a failure that wasn't cancellation.
         // onLine may receive lines from both attempts.
         if (result.IsSuccess() || result.IsCancelled()) {
             return result;
         }
-        return await this.jobRunner.RunScript(this.ResolveTool(StringTable.StringResource836()), [StringTable.StringResource855(), device.Udid, StringTable.StringResource929(), argument], onLine, cancellationToken);
+        return await this.jobRunner.RunScript(this.ResolveTool(StringTable.StringResource836()), [StringTable.StringResource855(), device.Udid, StringTable.StringResource929(), ipaPath], onLine, cancellationToken);
     }
 }

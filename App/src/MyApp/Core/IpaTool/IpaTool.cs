@@ -51,7 +51,7 @@ public sealed class IpaTool(IJobRunner runner, Func<string> toolPath, string sta
         TransferAsync(["-b", bundleId, "-o", outputPath], log, ct);
 
     /// <summary>Downloads one version (null: the latest) into the staging folder.</summary>
-    public Task<CommandResult> Upgrade(string appId, string? versionId, Action<string> onLine, CancellationToken ct) =>
+    public Task<CommandResult> DownloadVersionAsync(string appId, string? versionId, Action<string> onLine, CancellationToken ct) =>
         DownloadAsync(versionId is null ? ["-i", appId, "-o", Staging()] : ["-i", appId, "-o", Staging(), "--external-version-id", versionId], onLine, ct);
 
     /// <summary>`list-versions`: the external version ids; throws with the tool output on failure.</summary>
