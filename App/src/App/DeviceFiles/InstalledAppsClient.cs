@@ -105,14 +105,14 @@ public sealed class InstalledAppsClient : IReleaseCatalog
             plist_to_xml_free(xmlPtr);
             var apps = AppListParser.Parse(iconState);
 
-            var container = ParseMetadata(udid);
+            var metadata = ParseMetadata(udid);
             // Metadata is matched case-insensitively by bundle id; apps the helper tool did not
             // report keep their parsed fields.
             for (int i = 0; i < apps.Count; i++)
-                if (container.TryGetValue(apps[i].BundleId, out var meta))
-                    apps[i] = apps[i] with { Name = meta.DisplayName, AppleId = meta.Version, AppStoreId = meta.Category };
+                if (metadata.TryGetValue(apps[i].BundleId, out var meta))
+                    apps[i] = apps[i] with { Name = meta.DisplayName, AppleId = meta.AppleId, AppStoreId = meta.AppStoreId };
                 // An app in the icon state that the installer no longer lists is offloaded.
-                else if (container.Count > 0) apps[i] = apps[i] with { IsOffloaded = true };
+                else if (metadata.Count > 0) apps[i] = apps[i] with { IsOffloaded = true };
 
             // Icons are fetched per app over the same springboard client, so this loop must run
             // before the finally block frees sbs.
@@ -186,8 +186,8 @@ public sealed class InstalledAppsClient : IReleaseCatalog
             foreach (var entry in doc.Descendants(StringTable.StringEntry571()))
             {
                 string? current = null, bundleId = null;
-                string? jit = null;
-                System.Xml.Linq.XElement? entRaw = null;
+                string? displayName = null;
+                System.Xml.Linq.XElement? metadataNode = null;
 
                 // The entry is a sequence of key element followed by value element; current holds
                 // the pending key and is cleared after one value, so unknown keys consume their
@@ -198,8 +198,8 @@ public sealed class InstalledAppsClient : IReleaseCatalog
                     if (current is string key)
                     {
                         if (key == StringTable.StringResource858()) bundleId = e.Value;
-                        else if (key == StringTable.StringResource859()) jit = e.Value;
-                        else if (key == StringTable.StringResource860()) entRaw = e; // raw element for decoding
+                        else if (key == StringTable.StringResource859()) displayName = e.Value;
+                        else if (key == StringTable.StringResource860()) metadataNode = e; // raw element for decoding
                         current = null;
                     }
                 }
@@ -208,19 +208,18 @@ public sealed class InstalledAppsClient : IReleaseCatalog
                 // overwrites an earlier one.
                 if (!string.IsNullOrWhiteSpace(bundleId))
                 {
-                    string decodedSide = StringTable.DefaultText(), decodedEnt = StringTable.DefaultText();
-                    if (entRaw is not null)
+                    string appleId = StringTable.DefaultText(), appStoreId = StringTable.DefaultText();
+                    if (metadataNode is not null)
                     {
-                        // A malformed entitlements value leaves both decoded fields at the default
+                        // A malformed metadata value leaves both decoded fields at the default
                         // text instead of dropping the entry.
                         try
                         {
-                            var (s, xmlOr64) = DecodeEntitlementsNode(entRaw);
-                            decodedSide = s; decodedEnt = xmlOr64;
+                            (appleId, appStoreId) = DecodeMetadataNode(metadataNode);
                         }
                         catch { }
                     }
-                    map[bundleId] = new AppInfo(jit ?? StringTable.DefaultText(), decodedSide, decodedEnt);
+                    map[bundleId] = new AppInfo(displayName ?? StringTable.DefaultText(), appleId, appStoreId);
                 }
             }
         }
@@ -228,7 +227,7 @@ public sealed class InstalledAppsClient : IReleaseCatalog
         return map;
     }
 
-    static (string SideDev, string Entitlements) DecodeEntitlementsNode(System.Xml.Linq.XElement node)
+    static (string AppleId, string AppStoreId) DecodeMetadataNode(System.Xml.Linq.XElement node)
     {
         System.Xml.Linq.XDocument doc;
 
@@ -249,20 +248,20 @@ public sealed class InstalledAppsClient : IReleaseCatalog
                 doc = System.Xml.Linq.XDocument.Parse(System.Text.Encoding.UTF8.GetString(data));
             else
             {
-                IntPtr nd = IntPtr.Zero;
+                IntPtr plistNode = IntPtr.Zero;
                 try
                 {
-                    plist_from_bin(data, (uint)data.Length, out nd);
-                    if (nd == IntPtr.Zero) return (StringTable.DefaultText(), StringTable.DefaultText());
+                    plist_from_bin(data, (uint)data.Length, out plistNode);
+                    if (plistNode == IntPtr.Zero) return (StringTable.DefaultText(), StringTable.DefaultText());
 
-                    plist_to_xml(nd, out IntPtr oo, out uint l2);
-                    string xml = Marshal.PtrToStringUTF8(oo, (int)l2) ?? StringTable.DefaultText();
-                    plist_to_xml_free(oo);
+                    plist_to_xml(plistNode, out IntPtr xmlPtr, out uint xmlLen);
+                    string xml = Marshal.PtrToStringUTF8(xmlPtr, (int)xmlLen) ?? StringTable.DefaultText();
+                    plist_to_xml_free(xmlPtr);
                     doc = System.Xml.Linq.XDocument.Parse(xml);
                 }
                 finally
                 {
-                    if (nd != IntPtr.Zero) plist_free(nd);
+                    if (plistNode != IntPtr.Zero) plist_free(plistNode);
                 }
             }
         }
@@ -271,11 +270,11 @@ public sealed class InstalledAppsClient : IReleaseCatalog
         var dict = doc.Root?.Elements(StringTable.StringEntry571()).FirstOrDefault();
         if (dict is null) return (StringTable.DefaultText(), StringTable.DefaultText());
 
-        var sideDev = FindDict(dict, StringTable.StringResource863());
-        var team    = sideDev is null ? null : FindDict(sideDev, StringTable.StringResource864());
-        string helium = team is null ? StringTable.DefaultText() : FindString(team, StringTable.StringResource865());
-        string entitlements = FindString(dict, StringTable.StringResource741());
-        return (helium, entitlements);
+        var outerDict = FindDict(dict, StringTable.StringResource863());
+        var accountDict = outerDict is null ? null : FindDict(outerDict, StringTable.StringResource864());
+        string appleId = accountDict is null ? StringTable.DefaultText() : FindString(accountDict, StringTable.StringResource865());
+        string appStoreId = FindString(dict, StringTable.StringResource741());
+        return (appleId, appStoreId);
     }
 
     /// <summary>
@@ -308,5 +307,5 @@ public sealed class InstalledAppsClient : IReleaseCatalog
         return StringTable.DefaultText();
     }
 
-    private readonly record struct AppInfo(string DisplayName, string Version, string Category);
+    private readonly record struct AppInfo(string DisplayName, string AppleId, string AppStoreId);
 }
