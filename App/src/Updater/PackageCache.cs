@@ -31,27 +31,27 @@ namespace Updater
 
         public PackageCache(HttpClient httpClient, IJobRunner runner,
                  string updatesDirectory, string bundledAssetPath,
-                 int currentAssetVersionCode, string allowedBootstrapHost)
+                 int bundledVersionCode, string allowedBootstrapHost)
         {
             _httpClient = httpClient;
             _runner = runner;
             _updatesDirectory = updatesDirectory;
             _bundledAssetPath = bundledAssetPath;
-            _bundledVersion = currentAssetVersionCode;
+            _bundledVersion = bundledVersionCode;
             _allowedHost = allowedBootstrapHost;
         }
 
         private string GetUpdatesRoot() => Path.Combine(_updatesDirectory, StringTable.UpdatesFolderName());
         private string GetIndexPath() => Path.Combine(this.GetUpdatesRoot(), StringTable.IndexFileName());
 
-        private (int Version, string ResPath, string AbsPath)? _cachedEntry;
+        private (int Version, string VersionName, string AbsPath)? _cachedEntry;
         private bool _entryLoaded;
 
         /// <summary>
         /// Loads the index once and caches the result, including a null one. Callers see the same
         /// answer until the index is rewritten or Invalidate resets the flag.
         /// </summary>
-        public (int Version, string ResPath, string AbsPath)? GetEntry()
+        public (int Version, string VersionName, string AbsPath)? GetEntry()
         {
             lock (_lockObj)
             { if (_entryLoaded) return _cachedEntry; _entryLoaded = true; return _cachedEntry = this.LoadEntry(); }
@@ -61,7 +61,7 @@ namespace Updater
         /// Any missing key, parse error, path outside the updates root or hash mismatch returns
         /// null, so a damaged index falls back to the bundled asset instead of throwing.
         /// </summary>
-        private (int Version, string ResPath, string AbsPath)? LoadEntry()
+        private (int Version, string VersionName, string AbsPath)? LoadEntry()
         {
             try
             {
@@ -69,21 +69,21 @@ namespace Updater
                 using var doc  = JsonDocument.Parse(File.ReadAllText(this.GetIndexPath()));
                 var       root = doc.RootElement;
                 var version = root.GetProperty(StringTable.VersionKey()).GetInt32();
-                var resPath = root.GetProperty(StringTable.VersionNameKey()).GetString() ?? StringTable.EmptyValue();
-                var absPath = root.GetProperty(StringTable.AssetPathKey()).GetString() ?? StringTable.EmptyValue();
+                var versionName = root.GetProperty(StringTable.VersionNameKey()).GetString() ?? StringTable.EmptyValue();
+                var assetPath = root.GetProperty(StringTable.AssetPathKey()).GetString() ?? StringTable.EmptyValue();
                 var sha256  = (root.GetProperty(StringTable.Sha256Key()).GetString() ?? StringTable.EmptyValue()).ToLowerInvariant();
                 // The stored path is relative. The trailing separator in the prefix test rejects
                 // "..", absolute paths and sibling folders whose names merely start with the
                 // root's name.
-                var absFull  = Path.GetFullPath(Path.Combine(this.GetUpdatesRoot(), absPath));
-                if (!absFull.StartsWith(Path.GetFullPath(this.GetUpdatesRoot()) + Path.DirectorySeparatorChar, StringComparison.Ordinal) || !File.Exists(absFull))
+                var fullAssetPath = Path.GetFullPath(Path.Combine(this.GetUpdatesRoot(), assetPath));
+                if (!fullAssetPath.StartsWith(Path.GetFullPath(this.GetUpdatesRoot()) + Path.DirectorySeparatorChar, StringComparison.Ordinal) || !File.Exists(fullAssetPath))
                     return null;
                 // The file is hashed again on every load, so a file changed after download is not
                 // used.
-                using var stream = File.OpenRead(absFull);
+                using var stream = File.OpenRead(fullAssetPath);
                 if (Convert.ToHexString(SHA256.HashData(stream)).ToLowerInvariant() != sha256)
                     return null;
-                return (version, resPath, absFull);
+                return (version, versionName, fullAssetPath);
             }
             catch { return null; }
         }
@@ -92,10 +92,10 @@ namespace Updater
         /// A cached entry whose version is equal to or below the bundled version is ignored.
         /// </summary>
         public string GetActivePath()
-            => this.GetEntry() is var _t &&
-                  _t is not null &&
-                  _t.Value.Version > _bundledVersion
-                ? _t.Value.AbsPath
+            => this.GetEntry() is var entry &&
+                  entry is not null &&
+                  entry.Value.Version > _bundledVersion
+                ? entry.Value.AbsPath
                 : _bundledAssetPath;
 
         /// <summary>
@@ -103,20 +103,20 @@ namespace Updater
         /// </summary>
         public int GetCurrentVersion() => Math.Max(_bundledVersion, this.GetEntry()?.Version ?? 0);
         public string? ActiveVersionLabel
-            => this.GetEntry() is var _t &&
-                  _t is not null &&
-                  _t.Value.Version > _bundledVersion
-                ? _t.Value.ResPath
+            => this.GetEntry() is var entry &&
+                  entry is not null &&
+                  entry.Value.Version > _bundledVersion
+                ? entry.Value.VersionName
                 : default;
 
-        public static bool IsCacheName(string a) => a.StartsWith(StringTable.AllowedUrlPrefix(), StringComparison.Ordinal);
+        public static bool HasAllowedUrlPrefix(string url) => url.StartsWith(StringTable.AllowedUrlPrefix(), StringComparison.Ordinal);
 
-        public bool NeedsUpdate(PackageInfo package) => package.VersionCode > this.GetCurrentVersion() && IsCacheName(package.DownloadUrl) && package.IsHostAllowed(_allowedHost);
+        public bool NeedsUpdate(PackageInfo package) => package.VersionCode > this.GetCurrentVersion() && HasAllowedUrlPrefix(package.DownloadUrl) && package.IsHostAllowed(_allowedHost);
 
         public async Task<OperationResult> DownloadAsync(PackageInfo package, IProgress<(long Downloaded, long Total)>? progress = null, CancellationToken cancellationToken = default)
         {
             if (!package.IsHostAllowed(_allowedHost)) return new OperationResult(false, StringTable.StringEntry670());
-            if (!IsCacheName(package.DownloadUrl)) return new OperationResult(false, StringTable.StringEntry671());
+            if (!HasAllowedUrlPrefix(package.DownloadUrl)) return new OperationResult(false, StringTable.StringEntry671());
             // Packages outside 1,000,000 to 300,000,000 bytes are refused before anything is
             // written to disk.
             if (package.SizeBytes < 1_000_000L || package.SizeBytes > 300_000_000L)
@@ -124,18 +124,17 @@ namespace Updater
 
             // Each version downloads into a folder named after its version code. This name is also
             // what PruneOldVersions parses.
-            var tempDirectory = Path.Combine(this.GetUpdatesRoot(), package.VersionCode.ToString());
+            var versionDirectory = Path.Combine(this.GetUpdatesRoot(), package.VersionCode.ToString());
             var assetFileName = Path.GetFileName(_bundledAssetPath);
-            var tempAssetPath = Path.Combine(tempDirectory, assetFileName);
-            var tempArchivePath = Path.Combine(tempDirectory, StringTable.StringEntry673());
+            var assetPath = Path.Combine(versionDirectory, assetFileName);
+            var tempArchivePath = Path.Combine(versionDirectory, StringTable.StringEntry673());
 
             try
             {
-                Directory.CreateDirectory(tempDirectory);
-                var httpResponseMessage = await _httpClient.GetAsync(package.DownloadUrl, HttpCompletionOption.ResponseHeadersRead, cancellationToken).ConfigureAwait(false);
-                using var resp = httpResponseMessage;
+                Directory.CreateDirectory(versionDirectory);
+                using var resp = await _httpClient.GetAsync(package.DownloadUrl, HttpCompletionOption.ResponseHeadersRead, cancellationToken).ConfigureAwait(false);
                 if (!resp.IsSuccessStatusCode)
-                    return Fail(tempDirectory, $"{ StringTable.StringEntry674() }{ (int)resp.StatusCode }{ StringTable.MessageEnd() }");
+                    return Fail(versionDirectory, $"{ StringTable.StringEntry674() }{ (int)resp.StatusCode }{ StringTable.MessageEnd() }");
                 using var hash  = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
                        long downloaded = 0L; var limitExceeded = false;
                 await using (var stream = await resp.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false))
@@ -159,30 +158,30 @@ namespace Updater
                 }
 
                 if (limitExceeded)
-                    return Fail(tempDirectory, StringTable.StringEntry675());
+                    return Fail(versionDirectory, StringTable.StringEntry675());
                 // A short download also fails; the size must match exactly.
                 if (downloaded != package.SizeBytes)
-                    return Fail(tempDirectory, StringTable.StringEntry676());
+                    return Fail(versionDirectory, StringTable.StringEntry676());
                 var actualHash = Convert.ToHexString(hash.GetHashAndReset());
                 if (!string.Equals(actualHash, package.Sha256, StringComparison.OrdinalIgnoreCase))
-                    return Fail(tempDirectory, StringTable.StringEntry677());
+                    return Fail(versionDirectory, StringTable.StringEntry677());
 
                 // The archive is moved to the asset name only after size and hash pass, so the
                 // index never points at an unchecked file.
-                File.Move(tempArchivePath, tempAssetPath, true);
-                MakeExecutable(tempAssetPath);
+                File.Move(tempArchivePath, assetPath, true);
+                MakeExecutable(assetPath);
 
                 using var verifyCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
                 // The test run is capped at 20 seconds, on top of any caller cancellation.
                 verifyCts.CancelAfter(TimeSpan.FromSeconds(20));
                 CommandResult result;
-                try   { result = await _runner.RunScript(tempAssetPath, [], null, verifyCts.Token).ConfigureAwait(false); }
+                try   { result = await _runner.RunScript(assetPath, [], null, verifyCts.Token).ConfigureAwait(false); }
                 catch (Exception exception) when (exception is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
                 {
-                    return Fail(tempDirectory, $"{ StringTable.StringEntry678() }{ exception.Message }");
+                    return Fail(versionDirectory, $"{ StringTable.StringEntry678() }{ exception.Message }");
                 }
                 if (!result.IsSuccess())
-                    return Fail(tempDirectory, StringTable.StringEntry679());
+                    return Fail(versionDirectory, StringTable.StringEntry679());
 
                 var indexDocument = JsonSerializer.Serialize(new Dictionary<string, object>
                 {
@@ -205,15 +204,15 @@ namespace Updater
                 this.PruneOldVersions(package.VersionCode);
                 return new OperationResult(true, $"{ StringTable.StringEntry680() }{ package.Version }{ StringTable.MessageEnd() }");
             }
-            catch (OperationCanceledException) { DeleteDirectory(tempDirectory); return new OperationResult(false, StringTable.StringEntry681()); }
-            catch (Exception exception) { DeleteDirectory(tempDirectory); return new OperationResult(false, $"{ StringTable.StringEntry682() }{ exception.Message }"); }
+            catch (OperationCanceledException) { DeleteDirectory(versionDirectory); return new OperationResult(false, StringTable.StringEntry681()); }
+            catch (Exception exception) { DeleteDirectory(versionDirectory); return new OperationResult(false, $"{ StringTable.StringEntry682() }{ exception.Message }"); }
         }
 
         /// <summary>
         /// Removes the whole version folder, so partial archives are not left behind.
         /// </summary>
-        private static OperationResult Fail(string d, string r) { DeleteDirectory(d); return new OperationResult(false, r); }
-        private static void DeleteDirectory(string d) { try { if (Directory.Exists(d)) Directory.Delete(d, true); } catch { } }
+        private static OperationResult Fail(string directory, string reason) { DeleteDirectory(directory); return new OperationResult(false, reason); }
+        private static void DeleteDirectory(string directory) { try { if (Directory.Exists(directory)) Directory.Delete(directory, true); } catch { } }
         private static void MakeExecutable(string filePath)
         {
             // Setting Unix mode bits does not apply on Windows. Failures are swallowed, and the
@@ -244,9 +243,9 @@ namespace Updater
             try
             {
                 foreach (var (directory, _, _) in Directory.GetDirectories(this.GetUpdatesRoot())
-                    .Select(static p => (p, Dir: int.TryParse(Path.GetFileName(p), out _),
+                    .Select(static p => (p, IsNumeric: int.TryParse(Path.GetFileName(p), out _),
                           Ver: int.TryParse(Path.GetFileName(p), out var n) ? n : -1))
-                    .Where(static x => x.Dir).OrderByDescending(static x => x.Ver).ToList().Where(x => x.Ver != keepVersion).Skip(1))
+                    .Where(static x => x.IsNumeric).OrderByDescending(static x => x.Ver).ToList().Where(x => x.Ver != keepVersion).Skip(1))
                     DeleteDirectory(directory);
             }
             catch {}

@@ -77,33 +77,33 @@ public sealed record PackageInfo(
             return null;
         }
 
-        string licenseId = ReadString(StringTable.Q());
-        string holder = ReadString(StringTable.q()) ?? StringTable.J();
-        string product = ReadString(StringTable.R());
-        string edition = ReadString(StringTable.r());
-        string platform = ReadString(StringTable.S());
+        string id = ReadString(StringTable.Q());
+        string platform = ReadString(StringTable.q()) ?? StringTable.J();
+        string version = ReadString(StringTable.R());
+        string downloadUrl = ReadString(StringTable.r());
+        string sha256 = ReadString(StringTable.S());
         string signature = ReadString(StringTable.s());
-        long? seats = ReadInt64(StringTable.T());
-        long? expiresAt = ReadInt64(StringTable.t());
+        long? versionCode = ReadInt64(StringTable.T());
+        long? sizeBytes = ReadInt64(StringTable.t());
 
-        if (licenseId == null || product == null || edition == null || platform == null || signature == null
-            || !seats.HasValue || !expiresAt.HasValue)
+        if (id == null || version == null || downloadUrl == null || sha256 == null || signature == null
+            || !versionCode.HasValue || !sizeBytes.HasValue)
         {
             return null;
         }
 
-        bool isTrial = json.TryGetProperty(StringTable.U(), out JsonElement trial) && trial.ValueKind == JsonValueKind.True;
+        bool broken = json.TryGetProperty(StringTable.U(), out JsonElement brokenElement) && brokenElement.ValueKind == JsonValueKind.True;
 
         return new PackageInfo(
-            licenseId,
-            holder,
-            (int)seats.Value,
-            product,
-            edition,
+            id,
             platform,
-            expiresAt.Value,
+            (int)versionCode.Value,
+            version,
+            downloadUrl,
+            sha256,
+            sizeBytes.Value,
             signature,
-            isTrial,
+            broken,
             ReadString(StringTable.u()) ?? StringTable.J());
 
         string ReadString(string name)
