@@ -28,7 +28,7 @@ public static class Composition
         var service = new ServiceHooks(tracker, new LicenseClient(http, options.ServerUrl ?? ""), PackageInfo.CurrentPlatform, updater);
         return new MainViewModel(paths, ipatool, keychain, passphrase, license,
             new BatchDownloader(ipatool, license, staging, paths.AppsDir), devices, new InstallService(devices, paths.AppsDir),
-            new AppleDriver(runner), AppSettings.Load(paths.GetSettingsPath()), new Diagnostics2(),
+            new AppleDriver(runner), AppSettings.Load(paths.GetSettingsPath()), new Diagnostics(),
             new ITunesInstaller(http, runner, Path.Combine(Path.GetTempPath(), "MyApp_driver")), platform, service)
         {
             PhoneAppsReader = new InstalledAppsClient(toolDir),

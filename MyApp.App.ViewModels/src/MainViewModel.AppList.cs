@@ -186,7 +186,7 @@ public sealed partial class MainViewModel : ObservableObject
 
     public MainViewModel(
         AppPaths paths, IpaTool ipatool, SecureFileStore keychain, string passphrase, LicenseCache license,
-        BatchDownloader downloads, IDeviceClient deviceService, InstallService install, AppleDriver driver, AppSettings settings, Diagnostics2 diagnostics,
+        BatchDownloader downloads, IDeviceClient deviceService, InstallService install, AppleDriver driver, AppSettings settings, Diagnostics diagnostics,
         ITunesInstaller driverInstaller, IPlatformServices platform,
         ServiceHooks? service = null)
     {

@@ -59,7 +59,7 @@ public sealed partial class MainViewModel : ObservableObject
     private readonly InstallService _install;
     private readonly AppleDriver _driver;
     private readonly AppSettings _settings;
-    private readonly Diagnostics2 _diagnostics;
+    private readonly Diagnostics _diagnostics;
     /// <summary>
     /// The captured UI context, which lets background work post property changes back to the UI
     /// thread.

@@ -15,4 +15,4 @@ public sealed class ServiceHooks(FailureTracker tracker, IArchiveReader client, 
 }
 
 /// <summary>Diagnostics the program keeps; the view models only hold it.</summary>
-public sealed class Diagnostics2 { }
+public sealed class Diagnostics { }

@@ -114,12 +114,12 @@ public sealed class AppleDriver
         // Setup is limited to 8 minutes unless a timeout is passed; the linked source also follows
         // the caller's token.
         cts.CancelAfter(timeout ?? TimeSpan.FromMinutes(8));
-        var args = new ArrayEnumerable<string>(new[]
+        var args = new[]
         {
             StringTable.StringResource748(), StringTable.StringResource749(), StringTable.StringResource750(),
             StringTable.StringResource751(), StringTable.StringResource752(), StringTable.StringResource753(),
             StringTable.StringResource754(), StringTable.StringResource755(), StringTable.StringResource756()
-        });
+        };
         var result = await _runner.RunScript(launcher, args, onLine, cts.Token);
         if (result.IsSuccess()) return (true, StringTable.StringResource18());
         // A caller cancellation is checked before a generic cancelled result, so a timeout is told

@@ -34,12 +34,12 @@ public interface IDeviceClient {
 public static class VersionComparer {
     public static global::System.Version? ParseVersion(string text) {
         // Null or text that fails the pattern yields null instead of throwing.
-        if (text is null || !Regex.IsMatch(text, StringTable.StringEntry537())) { return (global::System.Version?)null; }
+        if (text is null || !Regex.IsMatch(text, StringTable.StringEntry537())) { return null; }
         var parts = text.Split('.').ToList();
         // Pads to at least three dot-separated parts, so "17.2" gains a third part before
         // Version.TryParse.
         while (parts.Count < 3) { parts.Add(StringTable.VersionPadding()); }
-        if (!global::System.Version.TryParse(string.Join('.', parts), out var version)) { return (global::System.Version?)null; }
+        if (!global::System.Version.TryParse(string.Join('.', parts), out var version)) { return null; }
         return version;
     }
 

@@ -20,8 +20,8 @@ public static class HistoryStore
 	{
 		// Trimming and lowercasing first let case and whitespace variants of one account share a
 		// file. The 16 hex digits are the first 8 bytes of the hash.
-		string text = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(account.Trim().ToLowerInvariant()))).Substring(0, 16);
-		return Path.Combine(dataDir, StringTable.StringEntry618() + text + StringTable.StringEntry619());
+		string accountHash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(account.Trim().ToLowerInvariant()))).Substring(0, 16);
+		return Path.Combine(dataDir, StringTable.StringEntry618() + accountHash + StringTable.StringEntry619());
 	}
 
 	public static void Save(string path, int fromYear, List<CatalogApp> apps)
@@ -29,11 +29,11 @@ public static class HistoryStore
 		try
 		{
 			Directory.CreateDirectory(Path.GetDirectoryName(path));
-			string text = path + StringTable.cw();
-			File.WriteAllText(text, JsonSerializer.Serialize(new Stored(fromYear, apps, CurrentCoverageVersion)), new UTF8Encoding(false));
+			string tempPath = path + StringTable.cw();
+			File.WriteAllText(tempPath, JsonSerializer.Serialize(new Stored(fromYear, apps, CurrentCoverageVersion)), new UTF8Encoding(false));
 			// The data is written to a sibling file first and then moved over the target, so
 			// readers see either the old file or the complete new one.
-			File.Move(text, path, overwrite: true);
+			File.Move(tempPath, path, overwrite: true);
 		}
 		catch
 		{
