@@ -14,11 +14,11 @@ public partial class App : Application
         vm.Confirm = (title, text) => MessageBox.Show(text, title, MessageBoxButton.YesNo) == MessageBoxResult.Yes;
         vm.SimpleMode = e.Args.Contains("--simple");
         var window = new MainWindow { DataContext = vm };
-        bool closed = false;
+        bool closingHandled = false;
         window.Closing += async (_, args) =>
         {
-            if (closed) return;
-            closed = true;
+            if (closingHandled) return;
+            closingHandled = true;
             vm.OnClosing();
             if (!vm.NeedsLogoutOnExit) return;
             args.Cancel = true;

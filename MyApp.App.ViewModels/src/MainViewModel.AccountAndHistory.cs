@@ -163,10 +163,9 @@ public sealed partial class MainViewModel : ObservableObject
     private async Task LogoutAsync()
     {
         // Здесь «выход» = отозвать сессию Apple ID и удалить данные входа.
-        var go = await AskAsync("Выход из аккаунта",
+        if (!await AskAsync("Выход из аккаунта",
             "Выйти из аккаунта на этом устройстве?\n\n" +
-            "Сессия Apple ID будет отозвана, сохранённые данные входа в программе удалены.");
-        if (!go) return;
+            "Сессия Apple ID будет отозвана, сохранённые данные входа в программе удалены.")) return;
         IsBusy = true;
         try
         {
@@ -396,7 +395,7 @@ public sealed partial class MainViewModel : ObservableObject
     private static int? PurchaseYear(CatalogApp a)
         => DateTime.TryParseExact(a.PurchaseDate, new[] { "d.M.yyyy", "dd.MM.yyyy" },
                                   System.Globalization.CultureInfo.InvariantCulture,
-                                  System.Globalization.DateTimeStyles.None, out var d) ? d.Year : (int?)null;
+                                  System.Globalization.DateTimeStyles.None, out var d) ? d.Year : null;
 
     // Покупки за последние 4 года считаются свежими без проверки; более старые
     // проверяются по дате своего первого выпуска: вышло раньше окна — скрывается.

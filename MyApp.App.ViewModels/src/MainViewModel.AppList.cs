@@ -41,13 +41,12 @@ public sealed partial class MainViewModel : ObservableObject
     public int SelectedCount => _all.Count(a => a.IsSelected);
     public string DownloadText => SelectedCount > 0 ? $"Скачать ({SelectedCount})" : "Скачать";
     public bool CanDownload => !IsBusy && SelectedCount > 0;
-    public bool CanVersions => !IsBusy && SelectedCount == 1;
+    public bool CanOpenVersions => !IsBusy && SelectedCount == 1;
 
     [ObservableProperty][NotifyPropertyChangedFor(nameof(IsLoginStage2))] private bool _isLoginStage1 = true;
     [ObservableProperty] private string _loginTitle = "Вход в аккаунт Apple";
     [ObservableProperty][NotifyPropertyChangedFor(nameof(LoginButtonText))] private string _loginSubmitText = "Войти";
-    [ObservableProperty] private string _loginHint =
-        "Данные передаются только в ipatool и нигде не сохраняются. Если включена двухфакторная проверка, Apple пришлёт код на ваше устройство, и он запросится следующим шагом.";
+    [ObservableProperty] private string _loginHint = LoginHint1;
     [ObservableProperty] private string _email = "";
     [ObservableProperty] private string _code = "";
     public string Password { get; set; } = "";
@@ -283,12 +282,12 @@ public sealed partial class MainViewModel : ObservableObject
             // the saved history file is read.
             List<CatalogApp>? cached = _historyCache is { } c && c.Account == AccountText
                 ? c.Apps
-                : HistoryStore.Load(HistoryStore.PathFor(_paths.AppDataDirectory(), AccountText))?.Item2;
+                : HistoryStore.Load(HistoryStore.PathFor(_paths.AppDataDirectory(), AccountText))?.Apps;
             if (cached is { Count: > 0 })
             {
                 // A saved filtered view for this account is shown first if it is not empty; the
                 // full list is then refreshed in the background without blocking.
-                List<CatalogApp>? view = HistoryStore.Load(HistoryStore.PathFor(Path.Combine(_paths.AppDataDirectory(), "history-view"), AccountText))?.Item2;
+                List<CatalogApp>? view = HistoryStore.Load(HistoryStore.PathFor(Path.Combine(_paths.AppDataDirectory(), "history-view"), AccountText))?.Apps;
                 SetItems(view is { Count: > 0 } ? view : cached);
                 // Not awaited, so the list appears at once.
                 RefreshHistoryInBackgroundAsync(AccountText);
@@ -346,7 +345,7 @@ public sealed partial class MainViewModel : ObservableObject
         OnPropertyChanged(nameof(SimpleSelectedText));
         OnPropertyChanged(nameof(DownloadText));
         OnPropertyChanged(nameof(CanDownload));
-        OnPropertyChanged(nameof(CanVersions));
+        OnPropertyChanged(nameof(CanOpenVersions));
         // Commands cache CanExecute, so they are told to query it again whenever the selection
         // changes.
         DownloadCommand.NotifyCanExecuteChanged();

@@ -60,7 +60,7 @@ public sealed partial class MainViewModel : ObservableObject
         OnPropertyChanged(nameof(CanShowFullHistory));
         // 忙碌态变化要同步刷新依赖 !IsBusy 的命令（如版本下载按钮的可用性）
         OnPropertyChanged(nameof(CanDownload));
-        OnPropertyChanged(nameof(CanVersions));
+        OnPropertyChanged(nameof(CanOpenVersions));
         DownloadCommand.NotifyCanExecuteChanged();
         OpenVersionsCommand.NotifyCanExecuteChanged();
         OpenInstallCommand.NotifyCanExecuteChanged();

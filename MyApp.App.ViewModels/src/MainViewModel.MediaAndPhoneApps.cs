@@ -454,7 +454,7 @@ public sealed partial class MainViewModel : ObservableObject
     }
 
     /// <summary>Длина общего префикса двух строк.</summary>
-    private static int CommonPrefix(string a, string b)
+    private static int CommonPrefixLength(string a, string b)
     {
         // Compares up to the shorter length. For example, "telegram" and "telegraph" give 7.
         int n = Math.Min(a.Length, b.Length), i = 0;
@@ -478,7 +478,7 @@ public sealed partial class MainViewModel : ObservableObject
         if (row is null) { PhoneAppsHint = "Выберите приложение в списке."; return; }
         if (IsBusy) { PhoneAppsHint = "Дождитесь окончания текущей операции."; return; }
         if (!IsLoggedIn) { PhoneAppsHint = "Для скачивания нужен вход в аккаунт Apple (кнопка «Войти»)."; return; }
-        if (_ipatool is not BundleIdDownloader bundles) { PhoneAppsHint = "Скачивание по bundle ID недоступно в этой сборке."; return; }
+        if (_ipatool is not BundleIdDownloader downloader) { PhoneAppsHint = "Скачивание по bundle ID недоступно в этой сборке."; return; }
 
         var license = _license.CheckQuota(1);
         if (!license.Allowed) { IsPhoneAppsOpen = false; OpenLicense(license.Reason); return; }
@@ -512,8 +512,8 @@ public sealed partial class MainViewModel : ObservableObject
                         string phoneNorm = StoreSearch.Normalize(row.Name);
                         historyMatch = history
                             .Select(app => (app, norm: StoreSearch.Normalize(app.Name)))
-                            .Where(x => x.norm.Length >= 4 && CommonPrefix(x.norm, phoneNorm) >= 5)
-                            .OrderByDescending(x => CommonPrefix(x.norm, phoneNorm))
+                            .Where(x => x.norm.Length >= 4 && CommonPrefixLength(x.norm, phoneNorm) >= 5)
+                            .OrderByDescending(x => CommonPrefixLength(x.norm, phoneNorm))
                             .ThenBy(x => x.app.Name)
                             .Select(x => x.app)
                             .FirstOrDefault();
@@ -581,7 +581,7 @@ public sealed partial class MainViewModel : ObservableObject
                 : "Скачивание IPA по bundle ID: " + store!.BundleId + " → " + path);
             var result = historyMatch is not null
                 ? await _ipatool.DownloadAppAsync(historyMatch.Id, path, Log, _cts.Token)
-                : await bundles.DownloadBundleAsync(store!.BundleId, path, Log, _cts.Token);
+                : await downloader.DownloadBundleAsync(store!.BundleId, path, Log, _cts.Token);
             if (result.Ok)
             {
                 TrackDownloads(new[] { path });

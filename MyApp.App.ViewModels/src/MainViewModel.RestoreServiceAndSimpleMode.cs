@@ -26,7 +26,7 @@ public sealed partial class MainViewModel : ObservableObject
             OpenLogin();
             return;
         }
-        if (_ipatool is not BundleIdDownloader shownDownloader)
+        if (_ipatool is not BundleIdDownloader downloader)
         {
             Log("Скачивание по bundle ID недоступно в этой сборке.");
             return;
@@ -65,7 +65,7 @@ public sealed partial class MainViewModel : ObservableObject
                     try
                     {
                         var idPath = Path.Combine(_paths.AppsDir, SafeFileName(name) + "_" + row.AppStoreId + ".ipa");
-                        var idDl = await shownDownloader.DownloadAppAsync(row.AppStoreId, idPath, msg => Log(msg), _cts.Token);
+                        var idDl = await downloader.DownloadAppAsync(row.AppStoreId, idPath, msg => Log(msg), _cts.Token);
                         // A download by the shown ID that succeeds skips the bundle lookup. A
                         // failure or exception only logs and falls through to the later routes.
                         if (idDl.Ok) { done.Add(name); files.Add(idPath); continue; }
@@ -96,8 +96,8 @@ public sealed partial class MainViewModel : ObservableObject
                         // shared prefix wins, and name order breaks ties. For example, keys
                         // "telegramx" and "telegram" share 8.
                         historyMatch = history.Select(app => (app, key: StoreSearch.Normalize(app.Name)))
-                            .Where(x => x.key.Length >= 4 && CommonPrefix(x.key, phoneNorm) >= 5)
-                            .OrderByDescending(x => CommonPrefix(x.key, phoneNorm))
+                            .Where(x => x.key.Length >= 4 && CommonPrefixLength(x.key, phoneNorm) >= 5)
+                            .OrderByDescending(x => CommonPrefixLength(x.key, phoneNorm))
                             .ThenBy(x => x.app.Name)
                             .Select(x => x.app)
                             .FirstOrDefault();
@@ -148,9 +148,9 @@ public sealed partial class MainViewModel : ObservableObject
                         (string.IsNullOrWhiteSpace(store.BundleId) ? bundle : store.BundleId).Replace('.', '_') + ".ipa");
                 IpaTransferResult dl;
                 if (historyMatch is not null)
-                    dl = await shownDownloader.DownloadAppAsync(historyMatch.Id, path, msg => Log(msg), _cts.Token);
+                    dl = await downloader.DownloadAppAsync(historyMatch.Id, path, msg => Log(msg), _cts.Token);
                 else
-                    dl = await shownDownloader.DownloadBundleAsync(store!.BundleId, path, msg => Log(msg), _cts.Token);
+                    dl = await downloader.DownloadBundleAsync(store!.BundleId, path, msg => Log(msg), _cts.Token);
                 // A history download is reported under the history name, which can differ from the
                 // name shown on the phone.
                 if (dl.Ok) { done.Add(historyMatch?.Name ?? store!.Name); files.Add(path); }

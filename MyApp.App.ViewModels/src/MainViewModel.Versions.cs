@@ -8,7 +8,7 @@ public sealed partial class MainViewModel
 {
     private CancellationTokenSource? _versionsCts;
 
-    [RelayCommand(CanExecute = nameof(CanVersions))]
+    [RelayCommand(CanExecute = nameof(CanOpenVersions))]
     private async Task OpenVersionsAsync()
     {
         var item = _all.FirstOrDefault(a => a.IsSelected);

@@ -73,9 +73,9 @@ public sealed partial class MainViewModel : ObservableObject
     private bool _isLoggedIn;
 
     /// <summary>
-    /// Only 0 and 1 are used; the date header and date sorting check for 1.
+    /// 0 is popular, 1 purchases and 2 the phone; the date header and date sorting check for 1.
     /// </summary>
-    [ObservableProperty] private int _sourceIndex;   // 0 популярные, 1 мои покупки
+    [ObservableProperty] private int _sourceIndex;   // 0 популярные, 1 мои покупки, 2 iPhone
     [ObservableProperty, NotifyPropertyChangedFor(nameof(IsIdle))]
     private bool _isBusy;
     /// <summary>

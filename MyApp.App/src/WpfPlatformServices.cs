@@ -50,16 +50,16 @@ public sealed class WpfPlatformServices : IPlatformServices
     /// <summary>Адаптер таймера на <see cref="DispatcherTimer"/>.</summary>
     private sealed class Timer : IUiTimer
     {
-        private readonly DispatcherTimer _t;
+        private readonly DispatcherTimer _timer;
         public Timer(System.TimeSpan interval)
         {
-            _t = new DispatcherTimer { Interval = interval };
+            _timer = new DispatcherTimer { Interval = interval };
             // DispatcherTimer ticks on the dispatcher thread that created it, so handlers run on
             // the UI thread.
-            _t.Tick += (_, _) => Tick?.Invoke();
+            _timer.Tick += (_, _) => Tick?.Invoke();
         }
         public event System.Action? Tick;
-        public void Start() => _t.Start();
-        public void Stop() => _t.Stop();
+        public void Start() => _timer.Start();
+        public void Stop() => _timer.Stop();
     }
 }
