@@ -16,7 +16,7 @@ public static class Composition
         string staging = Path.Combine(paths.AppDataDirectory(), "staging");
         var options = LicenseOptions.Load(Path.Combine(paths.BaseDirectory(), LicenseFileName));
         var updater = new PackageCache(http, runner, paths.AppDataDirectory(), paths.GetExecutableEntryPath(),
-            PackageCache.ReadVersion(Path.Combine(paths.GetExecutablePath(), "version.txt")), new Uri(PackageCache.RepositoryUrl).Host);
+            PackageCache.ReadVersion(Path.Combine(paths.GetExecutableDirectory(), "version.txt")), new Uri(PackageCache.RepositoryUrl).Host);
         var tracker = new FailureTracker();
         var keychain = new SecureFileStore(paths.AppDataDirectory());
         string passphrase = keychain.Load();

@@ -61,8 +61,8 @@ namespace Updater
         /// On macOS the executable folder name carries the architecture suffix, so each
         /// architecture has its own folder; other systems use one fixed subfolder.
         /// </summary>
-        public string GetExecutablePath() => Path.Combine(this.BaseDirectory(), StringTable.ExecutableFolderName(), Platform.IsMacOS() ? StringTable.MacExecutablePrefix() + Platform.ArchitectureSuffix() : StringTable.ExecutableSubfolder());
-        public string GetExecutableEntryPath() => Path.Combine(this.GetExecutablePath(), Platform.IsMacOS() ? StringTable.MacEntryPrefix() + Platform.ArchitectureSuffix() : StringTable.ExecutableEntryName());
+        public string GetExecutableDirectory() => Path.Combine(this.BaseDirectory(), StringTable.ExecutableFolderName(), Platform.IsMacOS() ? StringTable.MacExecutablePrefix() + Platform.ArchitectureSuffix() : StringTable.ExecutableSubfolder());
+        public string GetExecutableEntryPath() => Path.Combine(this.GetExecutableDirectory(), Platform.IsMacOS() ? StringTable.MacEntryPrefix() + Platform.ArchitectureSuffix() : StringTable.ExecutableEntryName());
         /// <summary>The popular apps list shipped with the program.</summary>
         public string AppsListPath => Path.Combine(BaseDirectory(), "Files", "AppsList.txt");
         /// <summary>The user's own search synonyms, read before the shared ones.</summary>

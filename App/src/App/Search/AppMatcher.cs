@@ -176,16 +176,16 @@ public static class AppMatcher
     /// </summary>
     private static System.Collections.Generic.HashSet<string> NameKeys(string name)
     {
-        System.Collections.Generic.HashSet<string> hashSet = new System.Collections.Generic.HashSet<string> { NormalizeName(name) };
-        int num = name.IndexOfAny(new [] { ':', '—', '–', '|' });
+        System.Collections.Generic.HashSet<string> keys = new System.Collections.Generic.HashSet<string> { NormalizeName(name) };
+        int separatorIndex = name.IndexOfAny(new [] { ':', '—', '–', '|' });
         // A separator at index 0 adds no prefix key. For example, "Maps: Offline" gives
         // "mapsoffline" and "maps".
-        if (num > 0)
+        if (separatorIndex > 0)
         {
-            hashSet.Add(NormalizeName(name.Substring(0, num)));
+            keys.Add(NormalizeName(name.Substring(0, separatorIndex)));
         }
-        hashSet.Remove(StringTable.J());
-        return hashSet;
+        keys.Remove(StringTable.J());
+        return keys;
     }
 
     /// <summary>
@@ -196,16 +196,16 @@ public static class AppMatcher
         StringBuilder stringBuilder = new StringBuilder(name.Length);
         // FormKC first folds compatibility forms, such as full-width letters or the "ﬁ" ligature,
         // into plain characters that the filter then keeps.
-        string text = name.Normalize(NormalizationForm.FormKC);
-        int num = 0;
-        while (num < text.Length)
+        string normalized = name.Normalize(NormalizationForm.FormKC);
+        int index = 0;
+        while (index < normalized.Length)
         {
-            char c = text[num];
+            char c = normalized[index];
             if (char.IsLetterOrDigit(c))
             {
                 stringBuilder.Append(char.ToLower(c, CultureInfo.InvariantCulture));
             }
-            num = num+1;
+            index++;
         }
         // The replacement runs after lowercasing, so Ё becomes е as well. For example, "Ёлка-2!"
         // becomes "елка2".

@@ -12,10 +12,9 @@ public static class CatalogReader
 
 	public static List<CatalogApp> ParseLines(string text)
 	{
-		List<CatalogApp> list = new List<CatalogApp>();
+		List<CatalogApp> apps = new List<CatalogApp>();
 		// Splitting on '\n' and trimming '\r' accepts both LF and CRLF text.
-		string[] array = text.Split('\n');
-		foreach (string line in array)
+		foreach (string line in text.Split('\n'))
 		{
 			string trimmed = line.TrimEnd('\r');
 			Match match = PrimaryLinePattern.Match(trimmed);
@@ -28,10 +27,10 @@ public static class CatalogReader
 				// Group 3 is read only when the matched pattern defines it. A defined group that
 				// did not match still yields an empty value. Lines matching neither pattern are
 				// dropped.
-				list.Add(new CatalogApp(match.Groups[1].Value.Trim(), match.Groups[2].Value, match.Groups.Count > 3 ? match.Groups[3].Value : StringTable.J(), StringTable.J(), StringTable.J()));
+				apps.Add(new CatalogApp(match.Groups[1].Value.Trim(), match.Groups[2].Value, match.Groups.Count > 3 ? match.Groups[3].Value : StringTable.J(), StringTable.J(), StringTable.J()));
 			}
 		}
-		return list;
+		return apps;
 	}
 
 	public static List<CatalogApp> LoadFile(string path)

@@ -43,10 +43,10 @@ public static partial class ProgressParser
 
         // Checked first so "PROGRESS: 63" is read as a structured line, even if it also contains a
         // percent sign.
-        var magic = ProgressColonPattern().Match(clean);
-        if (magic.Success)
+        var structured = ProgressColonPattern().Match(clean);
+        if (structured.Success)
         {
-            percent = double.Parse(magic.Groups[1].Value);
+            percent = double.Parse(structured.Groups[1].Value);
             // Three digits allow up to 999, so values above 100 are rejected here.
             return percent <= 100;
         }
