@@ -11,7 +11,7 @@ namespace App.DeviceFiles;
 /// </summary>
 public sealed class AfcMediaReader : IPhoneMediaReader
 {
-    private const string LibIm = "libimobiledevice-1.0";
+    private const string LibIm = NativeLibraries.LibImobileDeviceName;
     const int Chunk = 1 << 20;
 
     [DllImport(LibIm, CallingConvention = CallingConvention.Cdecl)]

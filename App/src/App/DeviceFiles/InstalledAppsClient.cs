@@ -10,8 +10,8 @@ namespace App.DeviceFiles;
 /// </summary>
 public sealed class InstalledAppsClient : IReleaseCatalog
 {
-    private const string LibIm = "libimobiledevice-1.0";
-    private const string LibPl = "libplist-2.0";
+    private const string LibIm = NativeLibraries.LibImobileDeviceName;
+    private const string LibPl = NativeLibraries.PlistLibraryName;
 
     [DllImport(LibIm, CallingConvention = CallingConvention.Cdecl)]
     internal static extern int idevice_new(out IntPtr p, string udid);
